@@ -1,0 +1,19 @@
+using System.Diagnostics;
+using System.Windows.Input;
+
+namespace Prilalio.View.Controls
+{
+    public static class ControlCommand
+    {
+        public static CommandBinding ClickLink = 
+            new CommandBinding(NavigationCommands.GoToPage, (s, e) => 
+            new Process
+            {
+                StartInfo = new ProcessStartInfo
+                {
+                    UseShellExecute = true,
+                    FileName = (string)e.Parameter
+                }
+            }.Start());
+    }
+}

@@ -1,0 +1,28 @@
+using Quicker.Public.Interfaces;
+using Quicker.PublicInternal;
+using Quicker.Domain.Actions.X.ActionSource;
+using Quicker.Domain.Host;
+using Quicker.Domain.Accounts;
+using Quicker.Domain.Actions.X.Login;
+using Quicker.Domain.Actions.X.Storage;
+using Quicker.Domain.Application;
+using Quicker.Domain.Host.Agent.Rpc;
+using Prilalio.Utils.Extension;
+
+namespace Quicker.PluginSdk.Host
+{
+    /// <summary>
+    /// Holds the action context for the current operation; Require presumably throws when none is
+    /// set, with the operation name for the message.
+    /// </summary>
+    public interface IQuickerActionContextAccessor
+    {
+        bool HasContext { get; }
+        IActionContext Current { get; }
+        QuickerActionSnapshot CurrentSnapshot { get; }
+
+        void Set(IActionContext context);
+        bool TryGet(out IActionContext context);
+        IActionContext Require(string operation = null);
+    }
+}
