@@ -7,7 +7,7 @@ namespace BetterClip.Model.Clip
     public static class ClipMultiPastePolicy
     {
         /// <summary>
-        /// Only called for two or more items. V3 always combines; Legacy needs one combinability
+        /// Only called for two or more items. ClipHost always combines; Legacy needs one combinability
         /// flag per item.
         /// </summary>
         public static ClipMultiPasteMode Decide(
@@ -18,7 +18,7 @@ namespace BetterClip.Model.Clip
         {
             if (itemCount < 2) throw new ArgumentOutOfRangeException(nameof(itemCount));
 
-            if (host == ClipMultiPasteHost.V3) return ClipMultiPasteMode.CombinedDataObject;
+            if (host == ClipMultiPasteHost.ClipHost) return ClipMultiPasteMode.CombinedDataObject;
             if (host != ClipMultiPasteHost.Legacy) throw new ArgumentOutOfRangeException(nameof(host));
 
             if (legacyCombinableItems == null || legacyCombinableItems.Count != itemCount)

@@ -6,7 +6,7 @@ namespace BetterClip.Service.Data {
     /// <summary>
     /// Decides on a timer whether this instance may capture the clipboard, holding capture through
     /// the lease. A Main role takes main intent; other roles give way while main intent is not
-    /// Absent.
+    /// Free.
     /// </summary>
     public sealed class ClipCaptureOwnerCoordinator : IDisposable {
         /// <summary>
@@ -127,7 +127,7 @@ namespace BetterClip.Service.Data {
                 }
             } else {
                 var mainIntent = _lease.ProbeMainIntent(ReportFailure);
-                if (mainIntent != ClipCaptureOwnershipLease.Probe.Absent) {
+                if (mainIntent != ClipCaptureMainIntentState.Free) {
                     DisableThenRelease();
                     return;
                 }
@@ -142,7 +142,7 @@ namespace BetterClip.Service.Data {
             // Legacy rechecks main intent after acquiring, so a main instance that appeared
             // meanwhile still wins.
             if (_role == ClipCaptureHostRole.Legacy &&
-                    _lease.ProbeMainIntent(ReportFailure) != ClipCaptureOwnershipLease.Probe.Absent) {
+                    _lease.ProbeMainIntent(ReportFailure) != ClipCaptureMainIntentState.Free) {
                 DisableThenRelease();
                 return;
             }

@@ -47,7 +47,7 @@ namespace BetterClip.Service.Data
                     null);
 
             // With BeforeSourceProcessing the action gets a summary of the unprocessed clipboard
-            // content; with AfterSourceProcessing it gets the post-processed content.
+            // content; with AfterItemCreated it gets the post-processed content.
             if (actionTiming == ClipCaptureActionTiming.BeforeSourceProcessing)
                 ScheduleConfiguredAction(host, stableContent);
 
@@ -58,7 +58,7 @@ namespace BetterClip.Service.Data
             TContent processed = host.PostProcessContent(stableContent, normalizedProcess);
             TRow item = host.CreateItem(processed, normalizedProcess);
 
-            if (actionTiming == ClipCaptureActionTiming.AfterSourceProcessing)
+            if (actionTiming == ClipCaptureActionTiming.AfterItemCreated)
                 ScheduleConfiguredAction(host, processed);
 
             return new ClipCapturePreparationResult<TRow>(
