@@ -149,11 +149,11 @@ namespace CaldaZo.View.Clipboard.Policies
         {
             var state = new ClipFoldInput(
                 foldMode: ClipWindowHideModePolicy.UsesFoldHide(hideMode),
-                outsideClick: true,
+                outsideClick: false,
                 isPinned: false,
                 pointerInside: pointerInside,
                 hostOverlayOpen: false,
-                isFolded: false,
+                isFolded: true,
                 layoutBusy: false,
                 ignorePointerUntilLeave: false,
                 utcNow: DateTime.UtcNow,
