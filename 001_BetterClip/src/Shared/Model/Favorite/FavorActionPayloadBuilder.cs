@@ -119,7 +119,7 @@ public static class FavorActionPayloadBuilder
         var data = JObject.Parse(Tempalte_data);
         data["Steps"]![0]!["InputParams"]!["var:cmd"]!["Value"] = command + " " + favoriteId;
         // The data is stored as a compact JSON string, not as a nested object.
-        json["data"] = JsonConvert.SerializeObject(data, Newtonsoft.Json.Formatting.None);
+        json["Data"] = JsonConvert.SerializeObject(data, Newtonsoft.Json.Formatting.None);
         return json;
     }
 }
