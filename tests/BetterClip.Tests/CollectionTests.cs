@@ -20,18 +20,17 @@ namespace BetterClip.Tests
         {
             public readonly List<string> Calls = new List<string>();
             public readonly List<ClipCommittedCaptureRow> Committed = new List<ClipCommittedCaptureRow>();
-            public bool AllowDuplicates;
             public string LocalDuplicate;
             public string ActionId = "act";
             public bool ShowMessage = true;
 
             public string FindMergeTarget(string captured) =>
                 ClipCaptureDedupePolicy.FindMergeTarget(Committed.Select(r => r.Id).Concat(new[] { LocalDuplicate }).Where(x => x != null),
-                    captured, AllowDuplicates, id => id == LocalDuplicate ? captured : Committed.First(r => r.Id == id).Data.Contains("\"" + captured + "\"") ? captured : "", (a, b) => a == b);
+                    captured, false, id => id == LocalDuplicate ? captured : Committed.First(r => r.Id == id).Data.Contains("\"" + captured + "\"") ? captured : "", (a, b) => a == b);
 
             public ClipCommittedCaptureTarget<string> FindCommittedMergeTarget(string captured)
             {
-                var match = ClipCommittedCaptureLookup.FindMergeTarget(Committed, Text(captured), ClipCaptureComparisonMode.Main, AllowDuplicates);
+                var match = ClipCommittedCaptureLookup.FindMergeTarget(Committed, Text(captured), ClipCaptureComparisonMode.Main, false);
                 return match == null ? null : new ClipCommittedCaptureTarget<string>(match, "row:" + match.Id);
             }
 
