@@ -1,12 +1,5 @@
 using Quicker.Public.Interfaces;
-using Quicker.PublicInternal;
-using Quicker.Domain.Actions.X.ActionSource;
-using Quicker.Domain.Host;
-using Quicker.Domain.Accounts;
-using Quicker.Domain.Actions.X.Login;
 using Quicker.Domain.Actions.X.Storage;
-using Quicker.Domain.Application;
-using Quicker.Domain.Host.Agent.Rpc;
 using Prilalio.Utils.Extension;
 
 namespace Quicker.PluginSdk.Host

@@ -601,12 +601,12 @@ public sealed class QuickerActionRunner : IQuickerActionRunner
         return new ActionBrief(
             id: id!,
             title: title,
-            sourceId: sourceId,
-            type: Truncate(type, 120),
+            shareOrSourceId: sourceId,
+            dataSummary: Truncate(type, 120),
             icon: icon,
             description: description,
-            contextMenu: contextMenu,
-            lastUpdated: lastUpdated);
+            contextMenuData: contextMenu,
+            lastEditTimeUtc: lastUpdated);
     }
 
     private static string? GetPresentationValue(object? presentation, string name)

@@ -58,7 +58,7 @@ public static class QuickerHost
         Version? current = Version;
         // Version.Parse throws on a malformed minimum or maximum string.
         Version required = Version.Parse(minimum);
-        Version? maxVersion = maximum == null ? null : Version.Parse(maximum);
+        Version? maxVersion = maximum == null ? null : Version.Parse(maximum) is var m ? new Version(m.Major, m.Minor, Math.Max(m.Build, 0), Math.Max(m.Revision, 0)) : null;
         // Both bounds are inclusive: with minimum 1.2 and maximum 1.5, versions 1.2 through 1.5
         // pass.
         if (current < required || (maxVersion != null && current > maxVersion))

@@ -17,13 +17,6 @@ namespace Quicker.PluginSdk.Host
         /// </summary>
         public const string DeleteSentinel = "*NULL*";
 
-        /// <summary>
-        /// Initialisers run in textual order, so this calls Create while the fields below are still
-        /// null; Create then always returns Unavailable. Moving this line after the MethodInfo
-        /// fields changes that.
-        /// </summary>
-        public static IQuickerCloudStore Instance { get; } = Create();
-
         private static readonly Type CloudStateType = HostReflection.ResolveType("Quicker.Public.CloudState", "Quicker", "Quicker.Public");
 
         private static readonly MethodInfo ReadTextAsyncMethod =
@@ -31,6 +24,11 @@ namespace Quicker.PluginSdk.Host
 
         private static readonly MethodInfo SaveTextAsyncMethod =
             CloudStateType?.GetMethod("SaveTextAsync", BindingFlags.Public | BindingFlags.Instance, null, new[] { typeof(string), typeof(string), typeof(double) }, null);
+
+        /// <summary>
+        /// Bound once when first touched; ResetToDefaults rebinds.
+        /// </summary>
+        public static IQuickerCloudStore Instance { get; } = Create();
 
         private readonly object _instance;
 
