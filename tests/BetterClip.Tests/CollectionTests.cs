@@ -25,8 +25,7 @@ namespace BetterClip.Tests
             public bool ShowMessage = true;
 
             public string FindMergeTarget(string captured) =>
-                ClipCaptureDedupePolicy.FindMergeTarget(Committed.Select(r => r.Id).Concat(new[] { LocalDuplicate }).Where(x => x != null),
-                    captured, false, id => id == LocalDuplicate ? captured : Committed.First(r => r.Id == id).Data.Contains("\"" + captured + "\"") ? captured : "", (a, b) => a == b);
+                ClipCaptureDedupePolicy.FindMergeTarget(new[] { LocalDuplicate }.Where(x => x != null), captured, false, r => r, (a, b) => a == b);
 
             public ClipCommittedCaptureTarget<string> FindCommittedMergeTarget(string captured)
             {
