@@ -1,6 +1,5 @@
 using Prilalio.Utils;
 using Quicker.Common;
-using Quicker.Utils;
 
 namespace TalbeTor
 {

@@ -1,18 +1,11 @@
 using Prilalio.Utils.Extension;
-using Prilalio.Utils.Reflections;
 using Quicker;
 using Quicker.Public;
 using System;
 using System.Threading.Tasks;
-using Prilalio.Utils.Exceptions;
 using Prilalio.Utils;
-using Prilalio.Utils.Window;
-using PrilalioWin32;
 using Quicker.Domain;
-using Quicker.Domain.AppConfig.Storage;
-using Quicker.Domain.Core.AppConfigSaving;
 using Quicker.Utilities;
-using static PrilalioWin32.NativeMethods;
 
 namespace TalbeTor
 {

@@ -1,18 +1,11 @@
 using Prilalio.Utils.Extension;
-using Prilalio.Utils.Reflections;
 using Quicker;
 using Quicker.Public;
 using System;
 using System.Threading.Tasks;
-using Prilalio.Utils.Exceptions;
 using Prilalio.Utils;
-using Prilalio.Utils.Window;
-using PrilalioWin32;
 using Quicker.Domain;
-using Quicker.Domain.AppConfig.Storage;
-using Quicker.Domain.Core.AppConfigSaving;
 using Quicker.Utilities;
-using static PrilalioWin32.NativeMethods;
 
 namespace TalbeTor
 {
@@ -22,7 +15,7 @@ namespace TalbeTor
     /// Wraps the host's CloudState type, resolved by name at load; if the host assembly is absent
     /// the type is null and every call through this wrapper fails.
     /// </summary>
-    public class CloudStateWrapper : Prilalio.Utils.Reflections.RefelectionSimpleObjectWrapper
+    public class CloudStateWrapper : RefelectionSimpleObjectWrapper
     {
         protected override Type GetObjectType() => Type_CloudState;
         public CloudStateWrapper() => Construct();

@@ -1,5 +1,4 @@
 using Prilalio.Utils.Extension;
-using Prilalio.Utils.Reflections;
 using GongSolutions.Wpf.DragDrop;
 using ICSharpCode.AvalonEdit;
 using Quicker;
@@ -115,12 +114,12 @@ namespace TalbeTor
         public TextEditor TextEditor => _textEditor;
 
         /// <summary>
-        /// Wraps a window that already exists instead of creating one, so the text editor field
-        /// stays null here.
+        /// Wraps a window that already exists instead of creating one.
         /// </summary>
         public CodeEditorWindowWrapper1(Window win)
         {
             Construct(win);
+            _textEditor = win.FindName("textEditor") as TextEditor;
         }
         public string Text
         {

@@ -1,7 +1,6 @@
 using Prilalio.Utils.Extension;
 using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
-using Quicker.Extensions;
 using System.Runtime.CompilerServices;
 namespace TalbeTor
 {

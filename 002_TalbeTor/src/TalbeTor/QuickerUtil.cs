@@ -27,7 +27,6 @@ using Quicker.Utilities;
 using Quicker.Utilities._3rd;
 using Quicker.Utilities.UI;
 using Quicker.Domain.Actions;
-using Quicker.Domain.Actions.Runtime;
 using Quicker.Domain.Actions.X.Storage;
 using Quicker.Domain;
 using Quicker.Domain.Actions.X;
@@ -761,7 +760,7 @@ namespace TalbeTor
             var v_min = Version.Parse(min);
             if (max != null)
             {
-                var v_max = Version.Parse(max);
+                var v_max = Version.Parse(max) is var m ? new Version(m.Major, m.Minor, Math.Max(m.Build, 0), Math.Max(m.Revision, 0)) : null;
                 return v_min <= ver && ver <= v_max;
             }
             else
@@ -939,6 +938,8 @@ namespace TalbeTor
 
         public static void SaveAction()
         {
+            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                UIHelper.TriggerClick((WindowHelper.GetWindow<ActionDesignerWindow>(WindowHelper.GetForeGroundWindow()) ?? throw new InvalidOperationException("Not ActionDesignerWindow")).FindName("BtnSave") as Button));
         }
 
         /// <summary>

@@ -19,12 +19,12 @@ namespace TalbeTor
         /// </summary>
         static readonly IDictionary<Type, VarType> _variables = new Dictionary<Type, VarType>()
         {
-            { typeof(string), VarType.Text },
-            { typeof(int), VarType.Numeric },
-            { typeof(long), VarType.Numeric },
-            { typeof(float), VarType.Decimals },
-            { typeof(double), VarType.Decimals },
-            { typeof(DateTime), VarType.Date },
+            { typeof(string), VarType.String },
+            { typeof(int), VarType.Int },
+            { typeof(long), VarType.Int },
+            { typeof(float), VarType.Number },
+            { typeof(double), VarType.Number },
+            { typeof(DateTime), VarType.DateTime },
             { typeof(List<string>), VarType.List },
             { typeof(Dictionary<string,object>), VarType.Dictionary }
         };

@@ -30,12 +30,12 @@ namespace TalbeTor.Chrome
         var at = this.ActiveTab;
         chrome.tabs.query({}, function (tabs) {
             tabs = tabs.filter(x => x.url.indexOf(url) != -1).sort((a, b) => {
-                if (a.length > b.length) return 1;
-                else if (a.length < b.length) return -1;
+                if (a.url.length > b.url.length) return 1;
+                else if (a.url.length < b.url.length) return -1;
                 else return 0;
             })
             sendReplyToQuicker(true, ""ok"", tabs.length, qk_msg_serial);
-            if (tabs.length == 0 || tabs[0].length - url.length > 100) {
+            if (tabs.length == 0 || tabs[0].url.length - url.length > 100) {
                 chrome.tabs.create({ url, active: true }, at);
             }
             else {
