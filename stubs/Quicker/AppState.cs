@@ -30,7 +30,7 @@ namespace Quicker.Domain
 
         public static AppServer AppServer { get; private set; } = new AppServer();
 
-        public static StepRunnerService StepRunnerService { get; private set; } = new StepRunnerService();
+        public static StepRunnerService StepRunnerService { get; } = new StepRunnerService();
 
         /// <summary>What the host was asked to do, in order: runs, edits, shares, votes, deletes.</summary>
         public static List<string> Records { get; } = new List<string>();
@@ -45,7 +45,7 @@ namespace Quicker.Domain
             _actionEditMgr = new ActionEditMgr();
             DataService = new DataService();
             AppServer = new AppServer();
-            StepRunnerService = new StepRunnerService();
+            StepRunnerService.Clear();
             Records.Clear();
             Quicker.Utilities._3rd.Chrome.ChromeControl.Scripts.Clear();
             Quicker.Utilities._3rd.Chrome.ChromeControl.ScriptHandler = null;

@@ -95,5 +95,7 @@ namespace Quicker.Domain.Actions.X.StepRunners
         public IStepRunner GetRunner(string key) => key != null && _runners.TryGetValue(key, out var runner) ? runner : null;
 
         public void Register(string key, IStepRunner runner) => _runners[key] = runner;
+
+        internal void Clear() => _runners.Clear();
     }
 }

@@ -28,14 +28,18 @@ namespace TalbeTor.Tests
         }
 
         [Fact]
-        public void T1_HostedOnlyWhenMarked()
+        public async Task T1_HostedOnlyWhenMarked()
         {
+            AddAction("a1");
             QuickerHost.EnsureHosted();
             Assert.True(QuickerUtil.IsInQuicker);
             QuickerHost.ResetToDefaults();
-            // The test runner's entry assembly is not the host.
+            // The test runner's entry assembly is not the host: host calls are refused or fall back.
             Assert.False(QuickerHost.IsHosted);
             Assert.Throws<InvalidOperationException>(() => QuickerHost.EnsureHosted());
+            Assert.Null(QuickerUtil.GetActionById("a1"));
+            Assert.Equal(3, QuickerUtil.GetAllActionItems().Count(x => x.Id == null));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => CloudStateHelper.ReadTextAsync("k"));
         }
 
         [Fact]
