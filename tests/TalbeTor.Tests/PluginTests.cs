@@ -32,8 +32,13 @@ namespace TalbeTor.Tests
         [Fact]
         public void T8_ActionsThroughQuickerUtil()
         {
-            AddAction("a1", "First").ContextMenuData = "menu";
+            var action = AddAction("a1", "First", "t1");
+            action.ContextMenuData = "menu";
+            action.Icon = "fa:Light_Star";
+            AppState.DataService.GlobalSubPrograms.Add(new SubProgram { Id = "sp" });
             Assert.Equal("First", QuickerUtil.GetActionById("a1").Title);
+            Assert.Equal(("t1", "", 1), (QuickerUtil.GetTemplateId("a1"), QuickerUtil.GetTemplateId("nope"), QuickerUtil.GetGlobalSubprogramsCount()));
+            Assert.Equal(new[] { "fa:Light_Star" }, QuickerUtil.GetActionIcon("a1", "nope"));
             Assert.Null(QuickerUtil.GetActionById("nope"));
             Assert.Equal(("menu", ""), (QuickerUtil.GetContextMenuDataById("a1"), QuickerUtil.GetContextMenuDataById("nope")));
             Assert.Equal(new[] { "a1" }, QuickerUtil.GetAllActionItems().Select(x => x.Id));
