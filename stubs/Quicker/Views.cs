@@ -18,12 +18,10 @@ namespace Quicker.View
     public class CodeEditorWindow : Window
     {
         private readonly FullyObservableCollection<ExpressionInputParam> _variables = new FullyObservableCollection<ExpressionInputParam>();
-        private readonly IList<ActionVariable> _actionVariables;
         private readonly TextEditor _textEditor = new TextEditor();
 
         public CodeEditorWindow(IList<ActionVariable> variables, bool b, string s)
         {
-            _actionVariables = variables;
             var list = new ListBox { ItemsSource = _variables, DisplayMemberPath = nameof(ExpressionInputParam.Key) };
             NameScope.SetNameScope(this, new NameScope());
             RegisterName("textEditor", _textEditor);
