@@ -135,8 +135,8 @@ public static class ClipboardOrbDockPlacement
     }
 
     /// <summary>
-    /// Prefers right, then left, if the unclamped panel fits fully; otherwise it takes the clamped
-    /// side with more visible area, right winning ties.
+    /// Prefers right, then left, if the unclamped panel fits fully; otherwise it takes the side whose
+    /// unclamped panel shows more area, right winning ties, and returns that side clamped.
     /// </summary>
     public static ClipboardOrbDockLayout ComputeDockedLayout(
         DipRect orbVisual,
@@ -164,8 +164,8 @@ public static class ClipboardOrbDockPlacement
         var right = ComputePanelPosition(orbVisual, panelWidth, panelHeight, workArea, ClipboardOrbDockSide.Right, gap);
         var left = ComputePanelPosition(orbVisual, panelWidth, panelHeight, workArea, ClipboardOrbDockSide.Left, gap);
 
-        var rightVisible = VisibleArea(right, workArea);
-        var leftVisible = VisibleArea(left, workArea);
+        var rightVisible = VisibleArea(idealRight, workArea);
+        var leftVisible = VisibleArea(idealLeft, workArea);
         if (rightVisible >= leftVisible)
         {
             return new ClipboardOrbDockLayout(ClipboardOrbDockSide.Right, right);

@@ -35,6 +35,11 @@ namespace Quicker.Domain
         /// <summary>What the host was asked to do, in order: runs, edits, shares, votes, deletes.</summary>
         public static List<string> Records { get; } = new List<string>();
 
+        /// <summary>An action or sub-program to open in the designer; the main window handles it.</summary>
+        internal static event Action<object> EditRequested;
+
+        internal static void RequestEdit(object target) => EditRequested?.Invoke(target);
+
         private static ActionEditMgr GetActionEditMgr() => _actionEditMgr;
 
         internal static RecentActionMgr RecentActions => _recentActionMgr;
@@ -98,8 +103,12 @@ namespace Quicker.Domain
             return (true, null, null);
         }
 
-        public void EditActionById(string idOrNameOrSource) =>
-            AppState.Records.Add($"edit {idOrNameOrSource} -> {AppState.DataService.Resolve(idOrNameOrSource)?.Id}");
+        public void EditActionById(string idOrNameOrSource)
+        {
+            var action = AppState.DataService.Resolve(idOrNameOrSource);
+            AppState.Records.Add($"edit {idOrNameOrSource} -> {action?.Id}");
+            if (action != null) AppState.RequestEdit(action);
+        }
 
         public void RunLastAction(ActionTrigger trigger)
         {
@@ -135,6 +144,7 @@ namespace Quicker.Domain.Services
             {
                 AppState.DataService.GlobalSubPrograms.Add(sub);
             }
+            if (sub != null) AppState.RequestEdit(sub);
         }
 
         public void ShareSubProgram(SubProgram sub, Window owner, bool isGlobal)

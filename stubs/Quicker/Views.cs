@@ -1,9 +1,12 @@
 // Stand-in for the automation host Quicker (a whole host program, not rebuilt): the host windows
 // and controls that plug-ins look into, built in code with the names the host gives their parts.
+// The popup window is the host's main window: it opens the designer on what the host is asked to edit.
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 using ICSharpCode.AvalonEdit;
 using Newtonsoft.Json;
 using Quicker.Common;
@@ -67,9 +70,20 @@ namespace Quicker.View
             Resources["NotifierContextMenu"] = new ContextMenu();
             ContextMenu = mainMenu;
             Content = new StackPanel { Children = { toggleLock, pin } };
+            AppState.EditRequested += OpenDesigner;
+            Closed += (s, e) => AppState.EditRequested -= OpenDesigner;
         }
 
         public bool IsLocked { get; set; }
+
+        protected override void OnSourceInitialized(EventArgs e)
+        {
+            base.OnSourceInitialized(e);
+            AppState.MainWinHandle = new WindowInteropHelper(this).Handle;
+        }
+
+        private void OpenDesigner(object target) => Dispatcher.Invoke(() =>
+            (target is SubProgram sub ? new X.ActionDesignerWindow(sub) : new X.ActionDesignerWindow((ActionItem)target)).Show());
     }
 }
 
@@ -88,6 +102,8 @@ namespace Quicker.View.X.Controls
         private readonly ListBox LbVariables = new ListBox { SelectionMode = SelectionMode.Extended };
 
         public SubProgramEditor() => Content = LbVariables;
+
+        internal void ShowVariables(IEnumerable variables) => LbVariables.ItemsSource = variables;
     }
 
     public class VariableListControl : UserControl
@@ -95,6 +111,8 @@ namespace Quicker.View.X.Controls
         private readonly ListBox LbVariables = new ListBox { SelectionMode = SelectionMode.Extended };
 
         public VariableListControl() => Content = LbVariables;
+
+        internal void ShowVariables(IEnumerable variables) => LbVariables.ItemsSource = variables;
     }
 }
 
@@ -102,19 +120,33 @@ namespace Quicker.View.X
 {
     public class ActionDesignerWindow : Window
     {
-        private readonly ActionItem _item;
+        private readonly object _target;
+        private readonly string _name;
         private readonly Controls.SubProgramEditor SubProgramEditor = new Controls.SubProgramEditor();
         private readonly Controls.VariableListControl VariableListControl = new Controls.VariableListControl();
 
-        public ActionDesignerWindow(ActionItem item)
+        public ActionDesignerWindow(ActionItem item) : this(item, item.Title, item.Data)
         {
-            _item = item;
-            Action = JsonConvert.DeserializeObject<XAction>(item.Data ?? "{}");
+        }
+
+        public ActionDesignerWindow(SubProgram sub) : this(sub, sub.Name, JsonConvert.SerializeObject(new { sub.Steps, sub.Variables, sub.SubPrograms }))
+        {
+        }
+
+        /// <summary>Edits a copy of the target's steps and variables; saving writes them back.</summary>
+        private ActionDesignerWindow(object target, string name, string data)
+        {
+            _target = target;
+            _name = name;
+            Action = JsonConvert.DeserializeObject<XAction>(data ?? "{}");
             var save = new Button { Content = "Save" };
             save.Click += BtnSave_Click;
             NameScope.SetNameScope(this, new NameScope());
             RegisterName("BtnSave", save);
+            // A sub-program shows its variables in the sub-program editor, an action in the variable list.
+            (target is SubProgram ? (UIElement)VariableListControl : SubProgramEditor).Visibility = Visibility.Collapsed;
             Content = new StackPanel { Children = { save, SubProgramEditor, VariableListControl } };
+            RefreshView();
         }
 
         public XAction Action { get; set; }
@@ -128,9 +160,19 @@ namespace Quicker.View.X
         private void Save()
         {
             if (!CheckIfCanSave()) return;
-            _item.Data = JsonConvert.SerializeObject(Action);
-            _item.LastEditTimeUtc = System.DateTime.UtcNow;
-            AppState.Records.Add($"save {_item.Id}");
+            if (_target is SubProgram sub)
+            {
+                sub.Steps = Action.Steps;
+                sub.Variables = Action.Variables;
+                sub.SubPrograms = Action.SubPrograms;
+                sub.LastEditTimeUtc = DateTime.UtcNow;
+                AppState.Records.Add($"save subprogram {sub.Id}");
+                return;
+            }
+            var item = (ActionItem)_target;
+            item.Data = JsonConvert.SerializeObject(Action);
+            item.LastEditTimeUtc = DateTime.UtcNow;
+            AppState.Records.Add($"save {item.Id}");
         }
 
         private void AddVariable(ActionVariable variable) => Action.Variables.Add(variable);
@@ -140,7 +182,12 @@ namespace Quicker.View.X
         private void AddStep(ActionStep step) => Action.Steps.Add(step);
 
         /// <summary>Reloads the view from <see cref="Action"/>.</summary>
-        private void RefreshView() => Title = _item.Title + " (" + Action?.Steps?.Count + ")";
+        private void RefreshView()
+        {
+            Title = _name + " (" + Action?.Steps?.Count + ")";
+            SubProgramEditor.ShowVariables(Action?.Variables);
+            VariableListControl.ShowVariables(Action?.Variables);
+        }
     }
 }
 

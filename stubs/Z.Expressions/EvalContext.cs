@@ -18,7 +18,7 @@ namespace Z.Expressions
 
     public class EvalContext
     {
-        private static readonly Regex Declaration = new Regex(@"^\s*[A-Za-z_][\w.<>\[\]]*\s+(@?[A-Za-z_]\w*)\s*;?\s*$");
+        private static readonly Regex Declaration = new Regex(@"^\s*[A-Za-z_][\w.<>\[\]]*\s+(@?[\p{L}_]\w*)\s*;?\s*$");
         private readonly Dictionary<string, object> _locals = new Dictionary<string, object>();
         private readonly List<Type> _types = new List<Type>();
 

@@ -159,6 +159,8 @@ namespace BetterClip.Tests
             Assert.Equal(ClipImRichDialect.WeChat, ClipItemWireTypeReader.ReadType<ClipImRichDialect>("{\"Nested\":{\"Type\":0},\"objType\":\"1\"}"));
             Assert.Equal(ClipImRichDialect.QQ, ClipItemWireTypeReader.ReadType<ClipImRichDialect>("[1]"));
             Assert.Equal(ClipImRichDialect.WeChat, ClipItemWireTypeReader.ReadType<ClipImRichDialect>(JObject.Parse("{\"Type\":1}")));
+            Assert.Equal((DayOfWeek.Sunday, DayOfWeek.Tuesday, DayOfWeek.Friday),
+                (ClipItemWireTypeReader.ParseType<DayOfWeek>("99"), ClipItemWireTypeReader.ParseType<DayOfWeek>("2"), ClipItemWireTypeReader.ParseType<DayOfWeek>("friday")));
 
             var envelope = ClipImRichCodec.Build(new[] { new ClipImRichSegment(ClipImRichSegmentKind.Text, "t") }, ClipImRichDialect.QQ);
             Assert.Equal(envelope, ClipImRichPayloadPolicy.ReadEnvelope(Encoding.Unicode.GetBytes("x" + envelope + "\0")));

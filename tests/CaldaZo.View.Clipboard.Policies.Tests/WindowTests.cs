@@ -143,10 +143,11 @@ namespace CaldaZo.View.Clipboard.Policies.Tests
         public void C9_ScreenEdgesAndOrbPanelAutoHide()
         {
             var work = new DipRect(0, 0, 800, 600);
-            // Too wide for either side: the clamped side with more visible area, right on a tie.
+            // Fits neither side: the side whose unclamped panel shows more, then clamped.
             var wide = ClipboardOrbDockPlacement.ComputeDockedLayout(new DipRect(700, 0, 48, 48), 780, 700, work);
-            Assert.Equal(ClipboardOrbDockSide.Right, wide.Side);
-            Assert.Equal((20.0, 0.0), (wide.PanelRect.Left, wide.PanelRect.Top));
+            Assert.Equal((ClipboardOrbDockSide.Left, 0.0, 0.0), (wide.Side, wide.PanelRect.Left, wide.PanelRect.Top));
+            var tall = ClipboardOrbDockPlacement.ComputeDockedLayout(new DipRect(1000, 400, 48, 48), 600, 800, new DipRect(100, 50, 1200, 700));
+            Assert.Equal((ClipboardOrbDockSide.Left, 396.0, 50.0), (tall.Side, tall.PanelRect.Left, tall.PanelRect.Top));
             var clamped = ClipboardOrbDockPlacement.ComputePanelPosition(new DipRect(-100, 580, 48, 48), 200, 100, work, ClipboardOrbDockSide.Left);
             Assert.Equal((0.0, 500.0), (clamped.Left, clamped.Top));
             var fallback = ClipboardOrbDockPlacement.ComputeOrbWindowPositionFromPanel(new DipRect(0, 0, 0, 10), work);

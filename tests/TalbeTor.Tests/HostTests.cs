@@ -19,7 +19,7 @@ namespace TalbeTor.Tests
         public void T1_VersionBoundsAreInclusive()
         {
             // Touching a host type loads the stand-in host assembly (version 1.5.0.0).
-            Assert.NotNull(typeof(IActionContext).Assembly);
+            _ = typeof(IActionContext).Assembly;
             Assert.Equal(new Version(1, 5, 0, 0), QuickerHost.Version);
             QuickerHost.EnsureVersion("1.5", "1.5");
             QuickerHost.EnsureVersion("1.0");

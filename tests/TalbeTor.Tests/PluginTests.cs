@@ -91,6 +91,7 @@ namespace TalbeTor.Tests
             Assert.Equal(new[] { VarType.String, VarType.Int, VarType.Number, VarType.List, VarType.Any, VarType.Unknown }.Select(x => x.ToString()),
                 new object[] { "s", 3L, 2.5, new[] { "a" }, null, (byte)1 }.Select(x => VarHelper.ObjectToVarType(x).ToString()));
             Assert.True(VarHelper.IsVaildVarKey("abc"));
+            Assert.True(VarHelper.IsVaildVarKey("名字"));
             Assert.False(VarHelper.IsVaildVarKey("a b"));
         }
 

@@ -760,7 +760,9 @@ namespace TalbeTor
             var v_min = Version.Parse(min);
             if (max != null)
             {
-                var v_max = Version.Parse(max) is var m ? new Version(m.Major, m.Minor, Math.Max(m.Build, 0), Math.Max(m.Revision, 0)) : null;
+                var v_max = Version.Parse(max);
+                // Parts the maximum leaves out count as 0, so 1.5.0.0 passes a maximum of "1.5".
+                v_max = new Version(v_max.Major, v_max.Minor, Math.Max(v_max.Build, 0), Math.Max(v_max.Revision, 0));
                 return v_min <= ver && ver <= v_max;
             }
             else
@@ -939,7 +941,14 @@ namespace TalbeTor
         public static void SaveAction()
         {
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
-                UIHelper.TriggerClick((WindowHelper.GetWindow<ActionDesignerWindow>(WindowHelper.GetForeGroundWindow()) ?? throw new InvalidOperationException("Not ActionDesignerWindow")).FindName("BtnSave") as Button));
+            {
+                if (!(WindowHelper.GetWindow<ActionDesignerWindow>(WindowHelper.GetForeGroundWindow()) is ActionDesignerWindow window))
+                {
+                    throw new InvalidOperationException("Not ActionDesignerWindow");
+                }
+
+                UIHelper.TriggerClick(window.FindName("BtnSave") as Button);
+            });
         }
 
         /// <summary>

@@ -70,9 +70,9 @@ namespace BetterClip.Model.Clip
                         ? default
                         : ToDefinedEnum<TEnum>((int)number);
                 case string text when !string.IsNullOrWhiteSpace(text):
-                    if (Enum.TryParse(text, true, out TEnum parsed)) return parsed;
-                    // Names are tried before numbers, so a member named like a digit string is
-                    // never shadowed.
+                    // Enum.TryParse also takes digit strings, so only a defined member is kept;
+                    // any other digit string goes through the numeric check below.
+                    if (Enum.TryParse(text, true, out TEnum parsed) && Enum.IsDefined(typeof(TEnum), parsed)) return parsed;
                     return int.TryParse(text, out var numeric) ? ToDefinedEnum<TEnum>(numeric) : default;
             }
 

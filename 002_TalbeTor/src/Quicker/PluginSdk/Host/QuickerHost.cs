@@ -58,7 +58,12 @@ public static class QuickerHost
         Version? current = Version;
         // Version.Parse throws on a malformed minimum or maximum string.
         Version required = Version.Parse(minimum);
-        Version? maxVersion = maximum == null ? null : Version.Parse(maximum) is var m ? new Version(m.Major, m.Minor, Math.Max(m.Build, 0), Math.Max(m.Revision, 0)) : null;
+        Version? maxVersion = maximum == null ? null : Version.Parse(maximum);
+        if (maxVersion != null)
+        {
+            // Parts the maximum leaves out count as 0, so 1.5.0.0 passes a maximum of "1.5".
+            maxVersion = new Version(maxVersion.Major, maxVersion.Minor, Math.Max(maxVersion.Build, 0), Math.Max(maxVersion.Revision, 0));
+        }
         // Both bounds are inclusive: with minimum 1.2 and maximum 1.5, versions 1.2 through 1.5
         // pass.
         if (current < required || (maxVersion != null && current > maxVersion))
