@@ -140,11 +140,12 @@ namespace Quicker.Domain.Services
         public void CreateOrEditGlobalSubProgram(SubProgram sub)
         {
             AppState.Records.Add($"edit subprogram {sub?.Id}");
-            if (sub != null && !AppState.DataService.GlobalSubPrograms.Contains(sub))
+            if (sub == null) return;
+            if (!AppState.DataService.GlobalSubPrograms.Contains(sub))
             {
                 AppState.DataService.GlobalSubPrograms.Add(sub);
             }
-            if (sub != null) AppState.RequestEdit(sub);
+            AppState.RequestEdit(sub);
         }
 
         public void ShareSubProgram(SubProgram sub, Window owner, bool isGlobal)
