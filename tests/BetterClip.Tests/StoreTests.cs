@@ -46,6 +46,9 @@ namespace BetterClip.Tests
             Assert.False(store.Delete(read).Succeeded);
             Assert.True(store.Delete(store.Read("a")).Succeeded);
             Assert.Null(store.Read("a"));
+
+            Assert.True(store.Insert(Row("n", null)).Succeeded);
+            Assert.Null(store.Read("n").Data);
         }
 
         [Fact]

@@ -92,6 +92,7 @@ namespace BetterClip.Tests
             Assert.Equal(string.Empty, TextActionTransformPolicy.ExpandEscapes(null, true));
             Assert.Equal("x-y-", TextActionTransformPolicy.ReplaceSingle("x1y22", "\\d+", "-", false, false, true, 0));
             Assert.Equal("a b", TextActionTransformPolicy.ReplaceSingle("a\nb", "\\n", " ", true, false, false, 0));
+            Assert.Equal("ab", TextActionTransformPolicy.ReplaceSingle("ab", "", "-", false, false, false, 0));
             Assert.Equal("X", TextActionTransformPolicy.ReplaceSingle("x", "X", "X", false, false, true, (int)System.Text.RegularExpressions.RegexOptions.IgnoreCase));
             Assert.Equal("<a>\r\n<b>", TextActionTransformPolicy.WrapPair(" a\n\nb ", "<", ">", true, true));
             Assert.Equal("< a >", TextActionTransformPolicy.WrapPair(" a ", "<", ">", false, false));

@@ -24,8 +24,9 @@ namespace CaldaZo.View.Clipboard.Policies.Tests
             Assert.False(ClipWindowTogglePolicy.ShouldShow(true, true, false));
             Assert.True(ClipWindowTogglePolicy.ShouldShow(true, true, false, isFolded: true));
             Assert.True(ClipWindowTogglePolicy.ShouldShow(true, true, true));
-            Assert.True(ClipboardWindowHideConditionsPolicy.CanAutoHide(false, false, false));
-            Assert.False(ClipboardWindowHideConditionsPolicy.CanAutoHide(false, false, true));
+            Assert.True(ClipboardWindowHideConditionsPolicy.CanAutoHide(true, false, false));
+            Assert.False(ClipboardWindowHideConditionsPolicy.CanAutoHide(false, false, false));
+            Assert.False(ClipboardWindowHideConditionsPolicy.CanAutoHide(true, false, true));
         }
 
         private static bool Block(bool noFocus, bool active = false, bool orbOpen = false, bool fake = false,

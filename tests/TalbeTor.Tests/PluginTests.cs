@@ -74,6 +74,19 @@ namespace TalbeTor.Tests
             Assert.Equal("Dragged", ((ActionItem)extract.Invoke(null, new object[] { new MemoryStream(prefixed) })).Title);
             Assert.Same(drag.Action, extract.Invoke(null, new object[] { drag }));
             Assert.Null(extract.Invoke(null, new object[] { new byte[] { 1, 2, 3, 4, 5 } }));
+
+            // Only the host's own types are read from bytes, not a like-named type of another assembly.
+            using (var stream = new MemoryStream())
+            {
+                new BinaryFormatter().Serialize(stream, new ActionItem2 { Id = "x" });
+                Assert.Null(extract.Invoke(null, new object[] { stream.ToArray() }));
+            }
+        }
+
+        [Serializable]
+        public sealed class ActionItem2
+        {
+            public string Id { get; set; }
         }
 
         [Fact]
@@ -212,11 +225,13 @@ namespace TalbeTor.Tests
             children[0].Remove();
             PrilalioCode.OpenOrActiveUrl("https://example.com/a b");
             PrilalioCode.OpenOrActiveUrl("");
-            Assert.Equal(5, ChromeControl.Scripts.Count);
+            PrilalioCode.OpenOrActiveUrl("https://example.com/s?q=a%26b");
+            Assert.Equal(6, ChromeControl.Scripts.Count);
             Assert.Equal("chrome.bookmarks.remove('7');", ChromeControl.Scripts[3]);
             var open = ChromeControl.Scripts[4];
             Assert.StartsWith(PrilalioCode.Code, open);
             Assert.Contains("code.OpenUrl(\"https://example.com/a%20b\")", open);
+            Assert.Contains("code.OpenUrl(\"https://example.com/s?q=a%26b\")", ChromeControl.Scripts[5]);
             Assert.Null(Browser.RunBackgroundScript("1", wait: false));
         }
 

@@ -262,18 +262,19 @@ namespace BetterClip.ClipboardFormats
         {
             if (htmlFragment == null) throw new ArgumentNullException(nameof(htmlFragment));
             // Any failure in the core, including the header length check, falls back to a
-            // concatenated document whose header values are fixed rather than computed.
+            // concatenated document whose offsets are counted with the lenient Encoding.UTF8.
             try
             {
                 return BuildClipboardHtmlCore(htmlFragment, sourceUrl);
             }
             catch
             {
+                var endFragment = 139 + Encoding.UTF8.GetByteCount(htmlFragment);
                 return "Version:0.9\r\n" +
                        "StartHTML:0000000105\r\n" +
-                       "EndHTML:0000000105\r\n" +
-                       "StartFragment:0000000105\r\n" +
-                       "EndFragment:0000000105\r\n" +
+                       $"EndHTML:{endFragment + 34:D10}\r\n" +
+                       "StartFragment:0000000139\r\n" +
+                       $"EndFragment:{endFragment:D10}\r\n" +
                        "<html><body>\r\n" +
                        "<!--StartFragment-->" + htmlFragment + "<!--EndFragment-->\r\n" +
                        "</body></html>";

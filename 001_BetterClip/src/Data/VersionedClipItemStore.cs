@@ -242,7 +242,7 @@ namespace BetterClip.Data
             var id = reader.GetString(offset);
             var token = reader.IsDBNull(offset + 5) ? null : reader.GetString(offset + 5);
             if (!IsValidToken(token)) throw new InvalidDataException(tableName + " row " + id + " has no valid row token.");
-            return new VersionedClipItemRow(id, reader.GetString(offset + 1), reader.GetDateTime(offset + 2), reader.GetDateTime(offset + 3), reader.IsDBNull(offset + 4) ? null : reader.GetString(offset + 4), token);
+            return new VersionedClipItemRow(id, reader.IsDBNull(offset + 1) ? null : reader.GetString(offset + 1), reader.GetDateTime(offset + 2), reader.GetDateTime(offset + 3), reader.IsDBNull(offset + 4) ? null : reader.GetString(offset + 4), token);
         }
 
         public ClipItemCommitResult Insert(VersionedClipItemRow row)

@@ -1,7 +1,9 @@
 using Quicker.Common;
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows;
 
@@ -95,7 +97,7 @@ namespace TalbeTor
                 {
                     using (var memory = new MemoryStream(bytes, index, length, writable: false))
                     {
-                        var formatter = new BinaryFormatter();
+                        var formatter = new BinaryFormatter { Binder = new ActionPayloadBinder() };
                         var deserialized = formatter.Deserialize(memory);
                         if (deserialized is ActionItem item) return item;
                         if (deserialized is ActionItemDragObject drag) return drag.Action;
@@ -124,6 +126,29 @@ namespace TalbeTor
                 {
                     yield return (4, payloadLength);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Binds only the host's own types, and the primitives, arrays and generic collections that
+        /// carry them; any other type in the payload makes Deserialize throw.
+        /// </summary>
+        private sealed class ActionPayloadBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(typeName + ", " + assemblyName);
+                return type != null && IsAllowed(type) ? type : throw new SerializationException("Type not allowed: " + typeName);
+            }
+
+            private static bool IsAllowed(Type type)
+            {
+                if (type.IsArray) return IsAllowed(type.GetElementType());
+                if (type.Assembly == typeof(ActionItem).Assembly || type.IsPrimitive || type == typeof(string) ||
+                    type == typeof(DateTime) || type == typeof(Guid) || type == typeof(decimal) || type == typeof(TimeSpan)) return true;
+                return type.IsGenericType && type.Assembly == typeof(object).Assembly &&
+                       (type.Namespace == "System.Collections.Generic" || type.GetGenericTypeDefinition() == typeof(Nullable<>)) &&
+                       type.GetGenericArguments().All(IsAllowed);
             }
         }
 

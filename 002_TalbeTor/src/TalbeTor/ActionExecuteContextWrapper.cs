@@ -159,7 +159,7 @@ namespace TalbeTor
             {
                 key,
                 defaultValue
-            }, "ReadState"));
+            }, "ReadState")) ?? defaultValue;
         }
 
         public async Task<string> ReadCloudState(string key, string defaultValue = null)

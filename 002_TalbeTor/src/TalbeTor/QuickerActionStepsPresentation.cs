@@ -407,8 +407,8 @@ namespace TalbeTor
             }
 
             // The total line appears only when some counted steps are not previewed, for example
-            // 10 steps with 4 lines shows "… 共 10 步".
-            if (stepCount > previewLines.Count)
+            // 10 steps with 4 lines shows "… 共 10 步". Disabled preview lines are not counted.
+            if (stepCount > previewLines.Count(line => !line.Disabled))
             {
                 builder.AppendLine();
                 builder.Append($"… 共 {stepCount} 步");

@@ -382,7 +382,7 @@ namespace TalbeTor
                 Icon = icon,
                 Data = data,
                 Description = des,
-                LastEditTimeUtc = DateTime.Now,
+                LastEditTimeUtc = DateTime.UtcNow,
                 EnableEvaluateVariable = false,
             };
             Clipboard.SetData(QuickerFormats.QuickerActionItem, item);
@@ -455,9 +455,8 @@ namespace TalbeTor
 
         public async static Task EditVarVersion(string idOrName, double version)
         {
-            // Uses the current culture's number format, so the decimal separator can differ
-            // between machines.
-            await EditVarVersion(idOrName, version.ToString());
+            // Uses the invariant number format, so the decimal separator is always a dot.
+            await EditVarVersion(idOrName, version.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         public async static Task EditVarVersion(string idOrName, string version)
@@ -929,8 +928,8 @@ namespace TalbeTor
         {
             var menu = new ContextMenu();
             var (action, profile) = AppState.DataService.GetActionById(actionId);
-            // showDelete is not passed on here, and the main window is used as owner.
-            ActionEditMgr.BuildMenuForActionButton(menu, action, profile, 0, 0, GetMainWindow(), ActionTrigger.Unknown, false);
+            // The main window is used as owner.
+            ActionEditMgr.BuildMenuForActionButton(menu, action, profile, 0, 0, GetMainWindow(), ActionTrigger.Unknown, showDelete);
             var items = menu.Items.OfType<Control>().ToList();
             // The items are detached from the temporary menu so they can be placed in another
             // container.
@@ -967,15 +966,15 @@ namespace TalbeTor
         /// <param name="ids"></param>
         public static async Task<bool> DeleteAction(IEnumerable<string> ids)
         {
-            bool result = false;
+            bool? result = null;
             foreach (var id in ids)
             {
                 var (action, profile) = AppState.DataService.GetActionById(id);
-                // Items are deleted without the confirmation flag used for a single delete. Only
-                // the last deletion's result is returned.
-                result = await ActionEditMgr.DeleteAction(profile, action, false);
+                // Items are deleted without the confirmation flag used for a single delete. The
+                // result is true only when there was a deletion and every deletion succeeded.
+                result = await ActionEditMgr.DeleteAction(profile, action, false) && result != false;
             }
-            return result;
+            return result == true;
         }
 
         /// <summary>
@@ -1050,15 +1049,19 @@ namespace TalbeTor
         {
             var ec = (ActionExecuteContext)_context;
 
-            // _context and _eval are registered for this run only and removed afterwards, so the
-            // shared EvalContext does not keep them. They stay registered if Execute throws.
+            // _context and _eval are registered for this run only and removed afterwards, even
+            // when Execute throws, so the shared EvalContext does not keep them.
             _eval.RegisterLocalVariable("_context", _context);
             _eval.RegisterLocalVariable("_eval", _eval);
 
-            var result = _eval.Execute(code, ec.CustomData);
-            _eval.UnregisterLocalVariable("_context", "_eval");
-
-            return result;
+            try
+            {
+                return _eval.Execute(code, ec.CustomData);
+            }
+            finally
+            {
+                _eval.UnregisterLocalVariable("_context", "_eval");
+            }
         }
 
         public static void ShowToolMenu()
@@ -1231,9 +1234,9 @@ namespace TalbeTor
         public static ActionVariable GenerateVar(string text)
         {
             text = text.Trim();
-            // Splits on each single whitespace character, so consecutive spaces produce empty
-            // tokens, which are ignored as attributes.
-            var spaces = Regex.Split(text, "\\s");
+            // Splits on runs of whitespace, so consecutive spaces between words produce no empty
+            // tokens.
+            var spaces = Regex.Split(text, "\\s+");
             var type = VarType.String;
             string key;
             var offset = 0;
@@ -1366,7 +1369,7 @@ namespace TalbeTor
                     case VarType.Boolean:
                         type = "bool"; break;
                     case VarType.Image:
-                        type = "image"; break;
+                        type = "System.Drawing.Image"; break;
                     case VarType.List:
                         type = "List<string>"; break;
                     case VarType.DateTime:

@@ -35,13 +35,21 @@ namespace TalbeTor.Chrome
         {
             var subKey = @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\http\UserChoice";
             var systemPath = @"SOFTWARE\Classes\";
-            var progId = Registry.CurrentUser.OpenSubKey(subKey, false).GetValue("ProgId").ToString();
+            string progId, browser;
+            using (var userChoice = Registry.CurrentUser.OpenSubKey(subKey, false))
+            {
+                progId = userChoice.GetValue("ProgId").ToString();
+            }
             var software = Registry.LocalMachine.OpenSubKey(systemPath + progId, false);
             if (software == null)
             {
                 software = Registry.CurrentUser.OpenSubKey(systemPath + progId, false);
             }
-            var browser = software.OpenSubKey(@"shell\open\command").GetValue("").ToString();
+            using (software)
+            using (var command = software.OpenSubKey(@"shell\open\command"))
+            {
+                browser = command.GetValue("").ToString();
+            }
             // Cuts the command line down to the executable path, either before the first "--"
             // argument or before the quoted "%1".
             if (browser.Contains("--"))

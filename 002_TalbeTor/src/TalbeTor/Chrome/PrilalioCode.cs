@@ -74,9 +74,9 @@ var code = new PrilalioCode();
             }
             try
             {
-                // Normalizes the URL through Uri before escaping; the JSON encoding on the next
-                // line quotes it safely into the script.
-                url = Uri.EscapeUriString(new Uri(url).ToString()); ;
+                // Normalizes and escapes the URL through Uri, keeping escapes already in it; the JSON
+                // encoding on the next line quotes it safely into the script.
+                url = new Uri(url).AbsoluteUri;
                 RunScript($"code.OpenUrl({url.ToJson(false, false)})");
             }
             catch (UriFormatException)

@@ -27,12 +27,12 @@ public static class TextActionTransformPolicy
         int regexOptions)
     {
         // Escapes are expanded before the regex sees the pattern, so a literal backslash-n becomes
-        // a real newline rather than the regex escape.
+        // a real newline rather than the regex escape. An empty plain pattern leaves the text as is.
         var expandedPattern = ExpandEscapes(pattern, escapePattern);
         var expandedReplacement = ExpandEscapes(replacement, escapeReplacement);
         return useRegex
             ? Regex.Replace(text, expandedPattern, expandedReplacement, (RegexOptions)regexOptions)
-            : text.Replace(expandedPattern, expandedReplacement);
+            : expandedPattern.Length == 0 ? text : text.Replace(expandedPattern, expandedReplacement);
     }
 
     public static string WrapPair(

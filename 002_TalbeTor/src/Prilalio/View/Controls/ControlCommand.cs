@@ -7,13 +7,18 @@ namespace Prilalio.View.Controls
     {
         public static CommandBinding ClickLink = 
             new CommandBinding(NavigationCommands.GoToPage, (s, e) => 
-            new Process
             {
-                StartInfo = new ProcessStartInfo
+                using (var process = new Process
                 {
-                    UseShellExecute = true,
-                    FileName = (string)e.Parameter
+                    StartInfo = new ProcessStartInfo
+                    {
+                        UseShellExecute = true,
+                        FileName = (string)e.Parameter
+                    }
+                })
+                {
+                    process.Start();
                 }
-            }.Start());
+            });
     }
 }

@@ -417,8 +417,7 @@ public sealed class QuickerActionRunner : IQuickerActionRunner
         ParameterInfo[] runParams = runAsyncMethod.GetParameters();
         object[] runArgs = new object[runParams.Length];
         runArgs[0] = key;
-        // The caller's wait flag is not passed here; the second argument is always false.
-        runArgs[1] = false;
+        runArgs[1] = wait;
         runArgs[2] = record;
         // Picks the first of these enum names the host defines, else the enum's first value.
         runArgs[3] = ResolveEnum(runParams[3].ParameterType, "Extern", "FloatButton", "NA");
@@ -448,9 +447,13 @@ public sealed class QuickerActionRunner : IQuickerActionRunner
                 : null;
         }
 
-        // The returned task is neither awaited nor observed, so completion and failures of the run
-        // are not seen by the caller.
-        runAsyncMethod.Invoke(service, runArgs);
+        // With wait set, the returned task is waited on, so failures of the run reach the caller.
+        var task = runAsyncMethod.Invoke(service, runArgs) as Task;
+        if (wait)
+        {
+            task?.GetAwaiter().GetResult();
+        }
+
         return true;
     }
 

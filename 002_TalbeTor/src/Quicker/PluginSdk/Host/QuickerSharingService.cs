@@ -383,9 +383,10 @@ namespace Quicker.PluginSdk.Host
 
         private static async Task<bool> TryVoteViaSharingServiceAsync(Guid sharedActionId, CancellationToken cancellationToken)
         {
-            // Scans the whole host assembly; the first instance VoteActionAsync found decides this
-            // route.
-            var voteMethod = FindAsyncMethodByStateMachineName("VoteActionAsync", true) ?? FindMethodByName("VoteActionAsync", true);
+            // Scans the whole host assembly but ActionEditMgr; the first instance VoteActionAsync
+            // found decides this route.
+            var editMgrType = HostReflection.ResolveType("Quicker.Domain.Services.ActionEditMgr", "Quicker");
+            var voteMethod = FindAsyncMethodByStateMachineName("VoteActionAsync", true, skipType: editMgrType) ?? FindMethodByName("VoteActionAsync", true, skipType: editMgrType);
             if (voteMethod == null || voteMethod.IsStatic || voteMethod.DeclaringType == null)
             {
                 return false;
@@ -552,7 +553,7 @@ namespace Quicker.PluginSdk.Host
             }
         }
 
-        private static MethodInfo FindAsyncMethodByStateMachineName(string asyncMethodName, bool instancePreferred, Type declaringType = null)
+        private static MethodInfo FindAsyncMethodByStateMachineName(string asyncMethodName, bool instancePreferred, Type declaringType = null, Type skipType = null)
         {
             IEnumerable<Type> typesToScan;
             if (declaringType != null)
@@ -570,7 +571,7 @@ namespace Quicker.PluginSdk.Host
                 typesToScan = SafeGetTypes(quicker);
             }
 
-            foreach (var t in typesToScan)
+            foreach (var t in typesToScan.Where(t => t != skipType))
             {
                 Type[] nested;
                 try
@@ -635,7 +636,7 @@ namespace Quicker.PluginSdk.Host
             return null;
         }
 
-        private static MethodInfo FindMethodByName(string methodName, bool instancePreferred, Type declaringType = null)
+        private static MethodInfo FindMethodByName(string methodName, bool instancePreferred, Type declaringType = null, Type skipType = null)
         {
             IEnumerable<Type> typesToScan;
             if (declaringType != null)
@@ -653,7 +654,7 @@ namespace Quicker.PluginSdk.Host
                 typesToScan = SafeGetTypes(quicker);
             }
 
-            foreach (var t in typesToScan)
+            foreach (var t in typesToScan.Where(t => t != skipType))
             {
                 MethodInfo[] methods;
                 try
