@@ -110,7 +110,7 @@ public static class ClipboardOrbDockPlacement
         DipRect panelRect,
         DipRect workArea,
         double orbWindowSize = 64.0,
-        double orbVisualSize = 48.0,
+        double orbVisualSize = OrbVisualSize,
         double gap = DefaultGap)
     {
         // A panel with no size has no edge to attach to, so the orb goes to the fixed fallback
@@ -234,9 +234,9 @@ public static class ClipboardOrbDockPlacement
         var inset = orbWindowSize - orbVisualSize;
         var left = orbVisualLeft - inset;
         var top = panel.Top + ((panel.Height - orbWindowSize) / 2.0);
-        var OrbVisual = new DipRect(orbVisualLeft, orbTop, orbVisualSize, orbVisualSize);
+        var orbVisual = new DipRect(orbVisualLeft, orbTop, orbVisualSize, orbVisualSize);
 
-        return (side, left, top, OrbVisual);
+        return (side, left, top, orbVisual);
     }
 
     private static double ScoreOrbAnchorCandidate(
