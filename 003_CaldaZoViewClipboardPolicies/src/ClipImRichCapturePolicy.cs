@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Linq;
 namespace CaldaZo.View.Clipboard.Policies
 {
     /// <summary>即时通信富文本采集：排除例外（QQ / 微信）。</summary>

@@ -197,7 +197,7 @@ public static class ClipImageCapturePolicy
         bmp[1] = (byte)'M';
         WriteInt32LittleEndian(bmp, 2, 14 + dib.Length);
         WriteInt32LittleEndian(bmp, 10, 14 + pixelOffset);
-        System.Buffer.BlockCopy(dib, 0, bmp, 14, dib.Length);
+        Buffer.BlockCopy(dib, 0, bmp, 14, dib.Length);
         TryFlattenUnusedAlphaInBmp(bmp);
         return true;
     }
@@ -267,11 +267,11 @@ public static class ClipImageCapturePolicy
         }
 
         var pixels = new byte[pixelBytes];
-        System.Buffer.BlockCopy(bmp, pixelOffset, pixels, 0, pixelBytes);
+        Buffer.BlockCopy(bmp, pixelOffset, pixels, 0, pixelBytes);
         // Works on a copy and writes back only if flattening happened.
         if (TryFlattenUnusedBgraAlpha(pixels))
         {
-            System.Buffer.BlockCopy(pixels, 0, bmp, pixelOffset, pixelBytes);
+            Buffer.BlockCopy(pixels, 0, bmp, pixelOffset, pixelBytes);
         }
     }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Linq;
 namespace CaldaZo.View.Clipboard.Policies
 {
     public enum LightweightMarkdownPresentation
@@ -224,16 +223,16 @@ namespace CaldaZo.View.Clipboard.Policies
             return encoded;
         }
 
-        private static readonly System.Text.RegularExpressions.Regex InlineCodeRegex =
-            new System.Text.RegularExpressions.Regex("`([^`]+)`", System.Text.RegularExpressions.RegexOptions.Compiled);
-        private static readonly System.Text.RegularExpressions.Regex BoldRegex =
-            new System.Text.RegularExpressions.Regex("\\*\\*([^*]+)\\*\\*", System.Text.RegularExpressions.RegexOptions.Compiled);
+        private static readonly Regex InlineCodeRegex =
+            new Regex("`([^`]+)`", RegexOptions.Compiled);
+        private static readonly Regex BoldRegex =
+            new Regex("\\*\\*([^*]+)\\*\\*", RegexOptions.Compiled);
         /// <summary>
         /// The URL part cannot contain whitespace or ")", and the label cannot contain "]".
         /// </summary>
-        private static readonly System.Text.RegularExpressions.Regex LinkRegex =
-            new System.Text.RegularExpressions.Regex("\\[([^\\]]+)\\]\\(([^)\\s]+)\\)", System.Text.RegularExpressions.RegexOptions.Compiled);
-        private static readonly System.Text.RegularExpressions.Regex HorizontalRuleRegex =
-            new System.Text.RegularExpressions.Regex("^-{3,}\\s*$", System.Text.RegularExpressions.RegexOptions.Compiled);
+        private static readonly Regex LinkRegex =
+            new Regex("\\[([^\\]]+)\\]\\(([^)\\s]+)\\)", RegexOptions.Compiled);
+        private static readonly Regex HorizontalRuleRegex =
+            new Regex("^-{3,}\\s*$", RegexOptions.Compiled);
     }
 }

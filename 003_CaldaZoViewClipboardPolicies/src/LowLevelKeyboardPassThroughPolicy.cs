@@ -12,10 +12,10 @@ namespace CaldaZo.View.Clipboard.Policies
 
         public static bool ShouldPassThroughToForeground(
             nint hostHwnd,
-            IntPtr foregroundHwnd,
+            nint foregroundHwnd,
             nint sessionForegroundHwnd,
             Func<nint, nint, bool> isChildWindow,
-            Func<IntPtr, uint, IntPtr> getWindow,
+            Func<nint, uint, nint> getWindow,
             bool deferHostKeyboardRouting)
         {
             // Without a known host or foreground window, keys always pass through.

@@ -14,7 +14,7 @@ namespace CaldaZo.View.Clipboard.Policies
     public static class NoFocusKeyboardTargetPolicy
     {
         public static NoFocusKeyboardTargetAction Evaluate(
-            IntPtr foregroundHwnd,
+            nint foregroundHwnd,
             nint targetHwnd,
             bool foregroundIsHostOwned,
             bool inShowGrace)
