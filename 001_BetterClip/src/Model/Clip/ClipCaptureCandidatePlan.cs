@@ -10,7 +10,7 @@ namespace BetterClip.Model.Clip
         /// This value must match the image type id returned by resolveType for the exclusion to
         /// apply.
         /// </summary>
-        private const int ImageTypeId = 3;
+        private const int ImageTypeId = ClipItemTypeIds.Image;
 
         public static IEnumerable<ClipCaptureCandidate> Enumerate(
             bool isImForeground,

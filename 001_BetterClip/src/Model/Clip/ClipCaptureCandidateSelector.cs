@@ -10,7 +10,7 @@ namespace BetterClip.Model.Clip
         /// Candidates with this type id are also checked for a usable rich-text envelope, so a
         /// payload holding only metadata falls through to the next format.
         /// </summary>
-        private const int ImRichTextTypeId = 11;
+        private const int ImRichTextTypeId = ClipItemTypeIds.QQRichText;
 
         /// <summary>按候选顺序返回第一个非空、可采集的值；提取或预处理异常视为该格式暂时失败。</summary>
         public static TItem Select<TItem>(

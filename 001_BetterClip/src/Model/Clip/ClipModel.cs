@@ -1,7 +1,6 @@
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Newtonsoft.Json.Serialization;
 using System;
 using System.Collections.Generic;
 #nullable disable
@@ -230,8 +229,7 @@ namespace BetterClip.Model.Clip
     public sealed class ClipItemValueSnapshot
     {
         /// <summary>
-        /// Numeric values are the wire type ids; Html and QQRichText are adjacent, which the range
-        /// checks below rely on.
+        /// Numeric values are the wire type ids.
         /// </summary>
         enum KnownType
         {
@@ -348,12 +346,10 @@ namespace BetterClip.Model.Clip
 
         public int TypeId { get; }
         /// <summary>
-        /// Unsigned subtraction folds the range test into one compare: TypeId 10 or 11 gives 0 or
-        /// 1, while values below 10 wrap to large numbers. So Html and QQRichText items are also
-        /// text-like.
+        /// Html and QQRichText items are also text-like.
         /// </summary>
-        public bool IsTextLike => TypeId == (int)KnownType.Text || unchecked((uint)(TypeId - (int)KnownType.Html)) <= 1u;
-        public bool IsHtmlLike => unchecked((uint)(TypeId - (int)KnownType.Html)) <= 1u;
+        public bool IsTextLike => TypeId == (int)KnownType.Text || IsHtmlLike;
+        public bool IsHtmlLike => TypeId == (int)KnownType.Html || TypeId == (int)KnownType.QQRichText;
         public bool IsQQRichText => TypeId == (int)KnownType.QQRichText;
         public bool IsFileLike => TypeId == (int)KnownType.File || TypeId == (int)KnownType.Directory;
         public bool IsImage => TypeId == (int)KnownType.Image;

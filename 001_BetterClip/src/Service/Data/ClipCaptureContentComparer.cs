@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using BetterClip.Model.Clip;
 
 namespace BetterClip.Service.Data {
     public sealed class ClipCaptureComparisonValue {
@@ -39,9 +40,9 @@ namespace BetterClip.Service.Data {
                     if (existing.TypeId != captured.TypeId ||
                             !string.Equals(NormalizeText(existing.Text), NormalizeText(captured.Text), StringComparison.Ordinal))
                         return false;
-                    // Plain text (1) matches on normalized text alone; rich kinds also need a rich
+                    // Plain text matches on normalized text alone; rich kinds also need a rich
                     // payload on both sides.
-                    if (existing.TypeId == 1)
+                    if (existing.TypeId == ClipItemTypeIds.Text)
                         return true;
                     if (!HasRichPayload(existing) || !HasRichPayload(captured))
                         return false;
@@ -50,11 +51,11 @@ namespace BetterClip.Service.Data {
                         string.Equals(existing.QQRichText, captured.QQRichText, StringComparison.Ordinal);
                 }
 
-                if (existing.TypeId == 1)
+                if (existing.TypeId == ClipItemTypeIds.Text)
                     return string.Equals(existing.Text, captured.Text, StringComparison.Ordinal);
-                // In non-default modes an existing rich item matches only captures of type 10 or
-                // 11, and QQRichText is not compared.
-                if (captured.TypeId != 10 && captured.TypeId != 11)
+                // In non-default modes an existing rich item matches only Html or QQRichText
+                // captures, and QQRichText is not compared.
+                if (captured.TypeId != ClipItemTypeIds.Html && captured.TypeId != ClipItemTypeIds.QQRichText)
                     return false;
                 if (!string.Equals(existing.Text, captured.Text, StringComparison.Ordinal))
                     return false;
@@ -74,7 +75,7 @@ namespace BetterClip.Service.Data {
                 return left.SequenceEqual(right, StringComparer.OrdinalIgnoreCase);
             }
 
-            if (existing.TypeId == 3 && captured.TypeId == 3) {
+            if (existing.TypeId == ClipItemTypeIds.Image && captured.TypeId == ClipItemTypeIds.Image) {
                 // Exact hashes compare case-insensitively; an empty hash on either side never
                 // counts as equal.
                 if (!string.IsNullOrEmpty(existing.ImageHash) && !string.IsNullOrEmpty(captured.ImageHash) &&
@@ -85,19 +86,19 @@ namespace BetterClip.Service.Data {
                 return normalized &&
                     ClipPerceptualHashPolicy.Matches(existing.PerceptualHash, captured.PerceptualHash);
             }
-            if (existing.TypeId == 20 && captured.TypeId == 20)
+            if (existing.TypeId == ClipItemTypeIds.Link && captured.TypeId == ClipItemTypeIds.Link)
                 return normalized
                     ? string.Equals(NormalizeUrl(existing.Url), NormalizeUrl(captured.Url), StringComparison.Ordinal) &&
                         string.Equals(NormalizeText(existing.Title), NormalizeText(captured.Title), StringComparison.Ordinal)
                     : string.Equals(existing.Url, captured.Url, StringComparison.Ordinal) &&
                         string.Equals(existing.Title, captured.Title, StringComparison.Ordinal);
-            if (existing.TypeId == 21 && captured.TypeId == 21)
+            if (existing.TypeId == ClipItemTypeIds.Cmd && captured.TypeId == ClipItemTypeIds.Cmd)
                 return string.Equals(normalized ? NormalizeText(existing.Command) : existing.Command,
                     normalized ? NormalizeText(captured.Command) : captured.Command,
                     StringComparison.Ordinal);
-            if (existing.TypeId == 64 && captured.TypeId == 64)
+            if (existing.TypeId == ClipItemTypeIds.QuickerActionSteps && captured.TypeId == ClipItemTypeIds.QuickerActionSteps)
                 return string.Equals(existing.StepData, captured.StepData, StringComparison.Ordinal);
-            if (existing.TypeId == 65 && captured.TypeId == 65)
+            if (existing.TypeId == ClipItemTypeIds.QuickerAction && captured.TypeId == ClipItemTypeIds.QuickerAction)
                 return string.Equals(existing.ActionId, captured.ActionId, StringComparison.Ordinal);
             return false;
         }
@@ -107,13 +108,13 @@ namespace BetterClip.Service.Data {
             return string.IsNullOrEmpty(value) ? string.Empty : value.Replace("\r\n", "\n").Replace('\r', '\n').Trim();
         }
 
-        private static bool IsText(int typeId) { return typeId == 1 || typeId == 10 || typeId == 11; }
+        private static bool IsText(int typeId) { return typeId == ClipItemTypeIds.Text || typeId == ClipItemTypeIds.Html || typeId == ClipItemTypeIds.QQRichText; }
 
-        private static bool IsFile(int typeId) { return typeId == 2 || typeId == 30; }
+        private static bool IsFile(int typeId) { return typeId == ClipItemTypeIds.File || typeId == ClipItemTypeIds.Directory; }
 
         private static bool HasRichPayload(ClipCaptureComparisonValue value) {
             return !string.IsNullOrWhiteSpace(value.HtmlData) ||
-                (value.TypeId == 11 && !string.IsNullOrWhiteSpace(value.QQRichText));
+                (value.TypeId == ClipItemTypeIds.QQRichText && !string.IsNullOrWhiteSpace(value.QQRichText));
         }
 
         private static string NormalizeUrl(string value) {

@@ -69,28 +69,29 @@ namespace BetterClip.Service.Data
             // When duplicate copies are allowed, no merge target is ever returned.
             if (allowDuplicateCopy) return null;
 
-            // Keeps at most 20 rows sorted by rank. A binary search finds where each row goes,
-            // rows that would land at position 20 or later are dropped, and the list is trimmed
-            // back to 20 after each insert.
-            var ranks = new List<(ClipCommittedCaptureRow Row, DateTime CreateTime, int SubIndex)>(20);
+            // Keeps at most RecentDuplicateScanCount rows sorted by rank. A binary search finds
+            // where each row goes, rows that would land at that position or later are dropped, and
+            // the list is trimmed back to that count after each insert.
+            var limit = ClipCaptureDedupePolicy.RecentDuplicateScanCount;
+            var ranks = new List<(ClipCommittedCaptureRow Row, DateTime CreateTime, int SubIndex)>(limit);
             foreach (var row in committedRows)
             {
                 // Every row's header is parsed and checked, even rows that end up outside the top
                 // 20, so one malformed row makes the whole lookup throw.
                 var rank = ReadHeader(row);
                 int insertAt = 0;
-                int gap = ranks.Count;
-                while (insertAt < gap)
+                int end = ranks.Count;
+                while (insertAt < end)
                 {
-                    int probe = insertAt + (gap - insertAt) / 2;
+                    int probe = insertAt + (end - insertAt) / 2;
                     // Equal ranks go after existing entries, so the search always returns the
                     // upper bound.
-                    if (CompareRank(rank, ranks[probe]) < 0) gap = probe;
+                    if (CompareRank(rank, ranks[probe]) < 0) end = probe;
                     else insertAt = probe + 1;
                 }
-                if (insertAt >= 20) continue;
+                if (insertAt >= limit) continue;
                 ranks.Insert(insertAt, rank);
-                if (ranks.Count > 20) ranks.RemoveAt(20);
+                if (ranks.Count > limit) ranks.RemoveAt(limit);
             }
 
             foreach (var candidate in ranks)

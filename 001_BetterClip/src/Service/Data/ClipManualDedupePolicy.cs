@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BetterClip.Model.Clip;
 
 namespace BetterClip.Service.Data;
 
@@ -69,7 +70,7 @@ public static class ClipManualDedupePolicy
 
     /// <summary>
     /// This hash must agree with Main-mode equality, so it only uses what that equality normalizes.
-    /// Types 2/30 and 3 hash to a constant, and unknown types hash to 0. Those rows all share a
+    /// File, directory and image types hash to a constant, and unknown types hash to 0. Those rows all share a
     /// bucket, and the comparer alone decides whether they are equal.
     /// </summary>
     private static int GetConservativeHashCode(ClipCaptureComparisonValue value)
@@ -77,19 +78,19 @@ public static class ClipManualDedupePolicy
         var hash = value.TypeId;
         return value.TypeId switch
         {
-            2 or 30 => 2,
-            3 => 3,
-            1 or 10 or 11 =>
+            ClipItemTypeIds.File or ClipItemTypeIds.Directory => 2,
+            ClipItemTypeIds.Image => 3,
+            ClipItemTypeIds.Text or ClipItemTypeIds.Html or ClipItemTypeIds.QQRichText =>
                 Combine(hash, ClipCaptureContentComparer.NormalizeText(value.Text)),
-            20 =>
+            ClipItemTypeIds.Link =>
                 Combine(
                     Combine(hash, string.IsNullOrWhiteSpace(value.Url) ? string.Empty : value.Url!.Trim()),
                     ClipCaptureContentComparer.NormalizeText(value.Title)),
-            21 =>
+            ClipItemTypeIds.Cmd =>
                 Combine(hash, ClipCaptureContentComparer.NormalizeText(value.Command)),
-            64 =>
+            ClipItemTypeIds.QuickerActionSteps =>
                 Combine(hash, value.StepData),
-            65 =>
+            ClipItemTypeIds.QuickerAction =>
                 Combine(hash, value.ActionId),
             _ => 0,
         };
