@@ -11,14 +11,14 @@ namespace BetterClip.Service {
             var legacyPath = Path.Combine(configsFolder, "ExplorerConfig.json");
             if (!File.Exists(legacyPath)) return false;
             var legacy = JObject.Parse(File.ReadAllText(legacyPath));
-            var link = legacy["SaveReOpenHistory"]?.Value<bool?>();
-            if (!link.HasValue) return false;
+            var saveReOpenHistory = legacy["SaveReOpenHistory"]?.Value<bool?>();
+            if (!saveReOpenHistory.HasValue) return false;
             var userPath = Path.Combine(configsFolder, "UserConfig.json");
             return ConfigJsonFile.Update(userPath, userJson => {
                 // A value already in the user file wins, so rerunning never overwrites a user
                 // choice.
                 if (userJson["SaveReOpenHistory"] != null) return false;
-                userJson["SaveReOpenHistory"] = link.Value;
+                userJson["SaveReOpenHistory"] = saveReOpenHistory.Value;
                 return true;
             });
         }

@@ -5,7 +5,7 @@ namespace BetterClip.Shared.Model.Favorite;
 
 public static class FavorActionPayloadBuilder
 {
-    private const string Tempalte_data = @"{
+    private const string DataTemplate = @"{
   ""LimitSingleInstance"": true,
   ""SummaryExpression"": ""$$"",
   ""SubPrograms"": [],
@@ -43,7 +43,7 @@ public static class FavorActionPayloadBuilder
     }
   ]
 }";
-    private const string Template_action = @"{
+    private const string ActionTemplate = @"{
   ""Row"": 1,
   ""Col"": 0,
   ""ActionType"": 24,
@@ -110,16 +110,16 @@ public static class FavorActionPayloadBuilder
         string command,
         string favoriteId)
     {
-        var json = JObject.Parse(Template_action);
+        var json = JObject.Parse(ActionTemplate);
         json["Id"] = actionId;
         json["Icon"] = icon;
         json["Title"] = title;
 
         // The step template is parsed on each call, so callers never share a mutable JObject.
-        var data = JObject.Parse(Tempalte_data);
+        var data = JObject.Parse(DataTemplate);
         data["Steps"]![0]!["InputParams"]!["var:cmd"]!["Value"] = command + " " + favoriteId;
         // The data is stored as a compact JSON string, not as a nested object.
-        json["Data"] = JsonConvert.SerializeObject(data, Newtonsoft.Json.Formatting.None);
+        json["Data"] = JsonConvert.SerializeObject(data, Formatting.None);
         return json;
     }
 }

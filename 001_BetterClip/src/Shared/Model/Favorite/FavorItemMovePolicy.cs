@@ -62,14 +62,14 @@ namespace BetterClip.Shared.Model.Favorite
             // With parentsOf supplied, references are de-duplicated by ID first, so one folder
             // listing the item twice counts as one parent, while two distinct folders make the
             // move refuse.
-            TItem GetPredecessor(TItem node)
+            TItem GetParent(TItem node)
             {
                 if (parentsOf == null) return parentOf(node);
                 var references = parentsOf(node).GroupBy(idOf, StringComparer.Ordinal).Select(group => group.First()).ToList();
                 if (references.Count > 1) throw new InvalidOperationException("此收藏被多个收藏夹引用，无法确定要移动哪一条引用；本次移动未执行，原内容与目录保留。");
                 return references.Count != 0 ? references[0] : null;
             }
-            var parentHierarchy = GetParentHierarchyIds(parentItem, idOf, GetPredecessor);
+            var parentHierarchy = GetParentHierarchyIds(parentItem, idOf, GetParent);
             // Checks that the destination's own subtree has no cycle before anything is inserted
             // into it.
             if (resolveItem != null) FavorItemTreePolicy.ValidateAcyclic(new[] { idOf(parentItem) }, id => (id == idOf(parentItem) ? parentItem : resolveItem(id)) is TItem resolved ? childrenOf(resolved) : Array.Empty<string>());
@@ -78,11 +78,11 @@ namespace BetterClip.Shared.Model.Favorite
             {
                 var id = idOf(one);
                 if (parentHierarchy.Contains(id)) throw new InvalidOperationException("不能将收藏夹移动到自身或其子收藏夹中。");
-                var oneParentHierarchy = GetParentHierarchyIds(one, idOf, GetPredecessor);
+                var oneParentHierarchy = GetParentHierarchyIds(one, idOf, GetParent);
                 // Moving a folder together with one of its descendants would detach the descendant
                 // from the folder being moved, so such a selection is refused.
                 if (oneParentHierarchy.Any(ancestor => ancestor != id && byId.ContainsKey(ancestor))) throw new InvalidOperationException("不能同时移动收藏夹及其内部条目，请分别选择后移动。");
-                oldParent[id] = GetPredecessor(one);
+                oldParent[id] = GetParent(one);
                 if (resolveItem != null)
                 {
                     var stack = new Stack<TItem>();
@@ -105,7 +105,7 @@ namespace BetterClip.Shared.Model.Favorite
             // Returns one working copy per owner. A repeat request must see the same owner object
             // and list, and two owners must never share one list, or the write-back would
             // overwrite one folder with another's contents.
-            List<string> destination(TItem owner)
+            List<string> Stage(TItem owner)
             {
                 var source = childrenOf(owner) ?? throw new InvalidOperationException("A favorite folder has no child list.");
                 foreach (var entry in lists)
@@ -126,12 +126,12 @@ namespace BetterClip.Shared.Model.Favorite
             }
             // The target is staged first, so when the old parent is the target the same copy is
             // edited and removal indices stay in step with insertion.
-            var target = destination(parentItem);
+            var target = Stage(parentItem);
             // Prepare every affected list before acquiring the save lane.
             foreach (var item in distinct)
             {
                 var old = oldParent[idOf(item)];
-                if (old != null) destination(old);
+                if (old != null) Stage(old);
             }
             // If a moved item's own child list is also some folder's staged list, the write-back
             // would change the moved item's children.
@@ -142,7 +142,7 @@ namespace BetterClip.Shared.Model.Favorite
             {
                 var id = idOf(item);
                 var old = oldParent[id];
-                var source = old == null ? target : destination(old);
+                var source = old == null ? target : Stage(old);
                 bool touched = false;
                 int removed;
                 // Removes every occurrence, not just the first, so duplicates left in a list

@@ -153,10 +153,10 @@ namespace BetterClip.Shared.Model.Favorite
             if (changedIds.Count == 0) return;
             _scheduleRemovedChildrenRefresh(() =>
             {
-                var itemsById = new List<TItem>(changedIds.Count);
+                var items = new List<TItem>(changedIds.Count);
                 foreach (var childId in changedIds)
-                    if (_resolveItem(childId) is { } display) itemsById.Add(display);
-                _refreshChildren(itemsById);
+                    if (_resolveItem(childId) is { } display) items.Add(display);
+                _refreshChildren(items);
             });
         }
     }
