@@ -34,18 +34,18 @@ namespace BetterClip.ClipboardFormats
         /// Multiline lets ^ and $ anchor on each header line. The \s* absorbs the \r before the
         /// line's \n.
         /// </summary>
-        static readonly System.Text.RegularExpressions.Regex StartFragmentRx =
-            new System.Text.RegularExpressions.Regex(
+        static readonly Regex StartFragmentRx =
+            new Regex(
                 @"^StartFragment:(\d+)\s*$",
-                System.Text.RegularExpressions.RegexOptions.CultureInvariant |
-                    System.Text.RegularExpressions.RegexOptions.Multiline,
+                RegexOptions.CultureInvariant |
+                    RegexOptions.Multiline,
                 RegexSafetyTimeout);
 
-        static readonly System.Text.RegularExpressions.Regex EndFragmentRx =
-            new System.Text.RegularExpressions.Regex(
+        static readonly Regex EndFragmentRx =
+            new Regex(
                 @"^EndFragment:(\d+)\s*$",
-                System.Text.RegularExpressions.RegexOptions.CultureInvariant |
-                    System.Text.RegularExpressions.RegexOptions.Multiline,
+                RegexOptions.CultureInvariant |
+                    RegexOptions.Multiline,
                 RegexSafetyTimeout);
 
         // ── SetText decode (CF_HTML payload may be embedded NUL-padded) ──────
@@ -276,7 +276,7 @@ namespace BetterClip.ClipboardFormats
                        "StartFragment:0000000139\r\n" +
                        $"EndFragment:{endFragment:D10}\r\n" +
                        "<html><body>\r\n" +
-                       "<!--StartFragment-->" + htmlFragment + "<!--EndFragment-->\r\n" +
+                       StartFragmentMarker + htmlFragment + EndFragmentMarker + "\r\n" +
                        "</body></html>";
             }
         }

@@ -90,7 +90,8 @@ namespace BetterClip.Data
             {
                 InstallLegacyWriterGuard(connection, transaction);
                 // The triggers were just installed, so the token backfill below would abort
-                // without the permit. Line 120 closes it again before the transaction commits.
+                // without the permit. The end of this method closes it again before the
+                // transaction commits.
                 SetGuardPermit(connection, transaction, 1);
             }
 
@@ -142,8 +143,8 @@ namespace BetterClip.Data
             // migrated in one transaction, so either both get guards or neither does.
             clip.WithMigrationLock(() => favor.WithMigrationLock(() =>
             {
-                    using (var connection = clip.OpenConnection())
-                    using (var transaction = connection.BeginTransaction(IsolationLevel.Serializable))
+                using (var connection = clip.OpenConnection())
+                using (var transaction = connection.BeginTransaction(IsolationLevel.Serializable))
                 {
                     clip.MigrateTable(connection, transaction, true);
                     favor.MigrateTable(connection, transaction, true);
@@ -433,8 +434,7 @@ namespace BetterClip.Data
                 while (reader.Read())
                 {
                     var id = reader.GetString(0);
-                    VersionedClipItemRow expected;
-                    if (!expectedRows.TryGetValue(id, out expected) || !MatchesExpectedRow(reader, expected)) return id;
+                    if (!expectedRows.TryGetValue(id, out var expected) || !MatchesExpectedRow(reader, expected)) return id;
                     seen.Add(id);
                 }
             }
@@ -499,14 +499,14 @@ namespace BetterClip.Data
                 var value = command.ExecuteScalar();
                 if (value != null && value != DBNull.Value) permit = Convert.ToInt32(value);
             }
-            var expectedTriggerCount = CountGuardTriggers(connection, transaction);
+            var triggerCount = CountGuardTriggers(connection, transaction);
             // No guard row and no triggers means only the guard table exists, created for the
             // other item table, so this table is unguarded.
-            if (permit == null && expectedTriggerCount == 0) return false;
+            if (permit == null && triggerCount == 0) return false;
             // A permit of 1 left here means some writer committed without resetting it. A partial
             // trigger set means the guard was half built. Writing in either state would bypass or
             // trip the guard unpredictably.
-            if (permit != 0 || expectedTriggerCount != 3) throw new InvalidDataException("The " + _tableName + " legacy-writer guard is incomplete or left authorized.");
+            if (permit != 0 || triggerCount != 3) throw new InvalidDataException("The " + _tableName + " legacy-writer guard is incomplete or left authorized.");
             SetGuardPermit(connection, transaction, 1);
             return true;
         }

@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -94,8 +95,8 @@ namespace BetterClip.Service {
     /// </summary>
     public sealed class ConfigJsonState {
         private sealed class Change {
-            public Change(System.Collections.Generic.IReadOnlyList<string> path, JToken value) { Path = path; Value = value; }
-            public System.Collections.Generic.IReadOnlyList<string> Path { get; }
+            public Change(IReadOnlyList<string> path, JToken value) { Path = path; Value = value; }
+            public IReadOnlyList<string> Path { get; }
             public JToken Value { get; }
         }
 
@@ -113,8 +114,8 @@ namespace BetterClip.Service {
         public bool Save(object config) {
             lock (_gate) {
                 var current = ConfigJsonFile.SerializeConfig(config, _settings);
-                var changes = new System.Collections.Generic.List<Change>();
-                CollectChanges(_baseline, current, new System.Collections.Generic.List<string>(), changes);
+                var changes = new List<Change>();
+                CollectChanges(_baseline, current, new List<string>(), changes);
                 if (changes.Count == 0) return false;
                 var saved = ConfigJsonFile.Update(_path, root => ApplyChanges(root, changes));
                 // The baseline moves forward even when Update reported nothing to write, so the
@@ -129,8 +130,8 @@ namespace BetterClip.Service {
         /// Names match case-insensitively, as in the file merge.
         /// </summary>
         private static void CollectChanges(JToken before, JToken after,
-                System.Collections.Generic.List<string> path,
-                System.Collections.Generic.List<Change> changes) {
+                List<string> path,
+                List<Change> changes) {
             if (JToken.DeepEquals(before, after)) return;
 
             var afterObject = after as JObject;
@@ -165,7 +166,7 @@ namespace BetterClip.Service {
             changes.Add(new Change(path.ToArray(), after?.DeepClone()));
         }
 
-        private static bool ApplyChanges(JObject saved, System.Collections.Generic.IEnumerable<Change> changes) {
+        private static bool ApplyChanges(JObject saved, IEnumerable<Change> changes) {
             var changed = false;
             foreach (var change in changes) changed |= ApplyChange(saved, change);
             return changed;

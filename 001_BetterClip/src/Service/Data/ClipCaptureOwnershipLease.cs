@@ -78,8 +78,7 @@ namespace BetterClip.Service.Data
             if (_mainIntent != null)
                 return ClipCaptureMainIntentState.Held;
 
-            bool contended;
-            using (var probe = TryOpenExclusive(_mainIntentPath, reportFailure, out contended))
+            using (var probe = TryOpenExclusive(_mainIntentPath, reportFailure, out var contended))
                 return probe != null ? ClipCaptureMainIntentState.Free
                     : contended ? ClipCaptureMainIntentState.Held
                     : ClipCaptureMainIntentState.Unknown;
@@ -109,8 +108,7 @@ namespace BetterClip.Service.Data
 
         private static FileStream TryOpenExclusive(string path, Action<Exception> reportFailure)
         {
-            bool contended;
-            return TryOpenExclusive(path, reportFailure, out contended);
+            return TryOpenExclusive(path, reportFailure, out _);
         }
 
         private static FileStream TryOpenExclusive(
