@@ -3,7 +3,6 @@ using Prilalio.Utils.Extension;
 using Quicker.Common;
 using Quicker.Public.Entities;
 using Quicker.Public.Interfaces;
-using Quicker.Utilities.UI;
 using System;
 using System.Drawing;
 using System.Threading.Tasks;

@@ -1,10 +1,8 @@
-using Prilalio.Utils.Extension;
 using Quicker;
 using Quicker.Public;
 using System;
 using System.Threading.Tasks;
 using Prilalio.Utils;
-using Quicker.Domain;
 using Quicker.Utilities;
 
 namespace TalbeTor

@@ -1,4 +1,3 @@
-using Prilalio.Utils.Extension;
 using Quicker;
 using Quicker.Public;
 using System;

@@ -1,10 +1,7 @@
 using Prilalio.Utils.Extension;
-using GongSolutions.Wpf.DragDrop;
 using ICSharpCode.AvalonEdit;
-using Quicker;
 using Quicker.Common.Vm.Expression;
 using Quicker.Domain.Actions.X.Storage;
-using Quicker.Public;
 using Quicker.Public.Actions;
 using Quicker.Utilities._3rd;
 using System;

@@ -1,4 +1,3 @@
-using Prilalio.Utils.Extension;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Concurrent;

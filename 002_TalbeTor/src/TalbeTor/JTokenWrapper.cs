@@ -1,6 +1,5 @@
 using Prilalio.Utils.Extension;
 using Newtonsoft.Json.Linq;
-using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 namespace TalbeTor
 {

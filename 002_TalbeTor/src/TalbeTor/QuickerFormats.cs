@@ -1,4 +1,3 @@
-using Quicker.Common.Vm;
 using System.Windows;
 using System.Windows.Controls;
 namespace TalbeTor

@@ -1,9 +1,6 @@
-using TalbeTor.Chrome;
 using Prilalio.Utils;
-using Prilalio.Utils.Extension;
 using Prilalio.Utils.Win32;
 using ICSharpCode.AvalonEdit;
-using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Quicker.Common.Vm.Expression;
@@ -21,7 +18,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.TextFormatting;
 
 namespace TalbeTor
 {

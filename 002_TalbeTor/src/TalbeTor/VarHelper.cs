@@ -1,6 +1,5 @@
 using Prilalio.Utils.Extension;
 using Quicker.Common.Vm.Expression;
-using Quicker.Domain;
 using Quicker.Domain.Actions.X.Storage;
 using Quicker.Public.Actions;
 using System;

@@ -1,5 +1,3 @@
-using System;
-
 namespace BetterClip.Service.Data
 {
     public readonly struct ClipCategoryFacts

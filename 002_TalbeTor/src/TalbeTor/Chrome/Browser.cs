@@ -1,9 +1,6 @@
 using Prilalio.Utils;
-using Prilalio.Utils.Extension;
 using Prilalio.Utils.Win32;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Quicker.PluginSdk.Host;
 using Quicker.Public.Actions;
 using Quicker.Utilities._3rd.Chrome;
 using System;

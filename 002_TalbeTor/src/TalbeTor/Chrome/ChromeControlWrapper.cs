@@ -1,10 +1,7 @@
-using Prilalio.Utils;
 using Prilalio.Utils.Extension;
 using Microsoft.Win32;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Quicker.Domain.Actions;
-using Quicker.Utilities;
 using Quicker.Utilities._3rd.Chrome;
 using System;
 using System.Collections.Generic;

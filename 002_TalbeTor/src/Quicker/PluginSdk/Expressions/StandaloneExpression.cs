@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
-using Prilalio.Utils;
 
 namespace Quicker.PluginSdk.Expressions
 {

@@ -1,5 +1,4 @@
 using Quicker.Public.Interfaces;
-using Quicker.Domain.Actions.X.Storage;
 using Prilalio.Utils.Extension;
 
 namespace Quicker.PluginSdk.Host
