@@ -1,9 +1,6 @@
-using Quicker;
-using Quicker.Public;
 using System;
 using System.Threading.Tasks;
 using Prilalio.Utils;
-using Quicker.Utilities;
 
 namespace TalbeTor
 {

@@ -1,5 +1,3 @@
-using Quicker;
-using Quicker.Public;
 using System;
 using System.Threading.Tasks;
 using Prilalio.Utils;

@@ -1,5 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
 namespace TalbeTor
 {
     /// <summary>

@@ -1,17 +1,5 @@
 using Prilalio.Utils;
-using Prilalio.Utils.Win32;
 using ICSharpCode.AvalonEdit;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using Quicker.Common.Vm.Expression;
-using Quicker.Domain;
-using Quicker.Domain.Actions.X.Storage;
-using Quicker.Public.Actions;
-using Quicker.Public.Interfaces;
-using Quicker.Utilities;
-using Quicker.Utilities._3rd.Chrome;
-using Quicker.Utilities.UI;
-using Quicker.View;
 using System;
 using System.Linq;
 using System.Reflection;

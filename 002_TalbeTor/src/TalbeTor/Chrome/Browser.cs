@@ -1,7 +1,6 @@
 using Prilalio.Utils;
 using Prilalio.Utils.Win32;
 using Newtonsoft.Json.Linq;
-using Quicker.Public.Actions;
 using Quicker.Utilities._3rd.Chrome;
 using System;
 using System.Diagnostics;

@@ -1,5 +1,4 @@
 using Prilalio.Utils.Extension;
-using Newtonsoft.Json.Linq;
 using System;
 
 namespace TalbeTor.Chrome

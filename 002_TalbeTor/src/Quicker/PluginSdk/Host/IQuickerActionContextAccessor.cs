@@ -1,5 +1,4 @@
 using Quicker.Public.Interfaces;
-using Prilalio.Utils.Extension;
 
 namespace Quicker.PluginSdk.Host
 {
