@@ -45,7 +45,7 @@ namespace TalbeTor
         static readonly string StepDtoTemplate = "{\"Variables\":[],\"Steps\":[{\"StepRunnerKey\":\"sys:comment\",\"InputParams\":{\"note\":{\"VarKey\":null,\"Value\":\"\"}},\"OutputParams\":{},\"IfSteps\":null,\"ElseSteps\":null,\"Note\":\"\",\"Disabled\":false,\"Collapsed\":false}],\"SubPrograms\":[]}";
 
         static readonly ILog _log = LogManager.GetLogger(typeof(QuickerUtil));
-        static readonly string[] _registedVoteId = new string[] { "dda51a2a-ebc4-4999-ec4f-08db9b9dff03", "b046f02b-e1d4-4537-47e2-08da210a63ca", "9ec53d43-5539-4571-6886-08d8c752bfcb" };
+        static readonly string[] _registeredVoteIds = new string[] { "dda51a2a-ebc4-4999-ec4f-08db9b9dff03", "b046f02b-e1d4-4537-47e2-08da210a63ca", "9ec53d43-5539-4571-6886-08d8c752bfcb" };
         public static bool IsInQuicker => QuickerHost.IsHosted;
 
         public static bool CheckIsInQuicker()
@@ -77,8 +77,8 @@ namespace TalbeTor
                     // The host exposes no public accessor, so the first non-public static method
                     // on AppState that returns ActionEditMgr is used. Any exception, including no
                     // match from First, is swallowed and the property returns null.
-                    var mgr_method = typeof(AppState).GetMethods(BindingFlags.NonPublic | BindingFlags.Static).First(x => x.ReturnType == typeof(ActionEditMgr));
-                    var actionEditMgr = mgr_method.Invoke(null, null) as ActionEditMgr;
+                    var method = typeof(AppState).GetMethods(BindingFlags.NonPublic | BindingFlags.Static).First(x => x.ReturnType == typeof(ActionEditMgr));
+                    var actionEditMgr = method.Invoke(null, null) as ActionEditMgr;
                     if (actionEditMgr != null)
                     {
                         return actionEditMgr;
@@ -105,11 +105,11 @@ namespace TalbeTor
                     // The first non-public static field of type RecentActionMgr is read. The field
                     // is static, so the instance argument to GetValue plays no part. Any failure
                     // yields null.
-                    var rcm_field = typeof(AppState).GetFields(BindingFlags.NonPublic | BindingFlags.Static).First(x => x.FieldType == typeof(RecentActionMgr));
-                    var rcm = rcm_field.GetValue(AppState.AppServer) as RecentActionMgr;
-                    if (rcm != null)
+                    var field = typeof(AppState).GetFields(BindingFlags.NonPublic | BindingFlags.Static).First(x => x.FieldType == typeof(RecentActionMgr));
+                    var recentActionMgr = field.GetValue(AppState.AppServer) as RecentActionMgr;
+                    if (recentActionMgr != null)
                     {
-                        return rcm;
+                        return recentActionMgr;
                     }
                 }
                 catch { }
@@ -384,7 +384,7 @@ namespace TalbeTor
         public static ActionItem GetClipBoardAction()
         {
             // The cast throws when the clipboard holds no item of this format.
-            return (ActionItem)Clipboard.GetData("quicker-action-item");
+            return (ActionItem)Clipboard.GetData(QuickerFormats.QuickerActionItem);
         }
 
         public static int GetGlobalSubprogramsCount()
@@ -420,9 +420,9 @@ namespace TalbeTor
         {
             // The subprogram itself is excluded so that a self-match does not count as a
             // reference. Actions are checked by a substring search of their raw Data.
-            bool b1 = GetGlobalSubprograms().Where(x => x.Id != sub.Id && CheckSubRef(x, sub.Id)).Any();
-            bool b2 = GetAllActionItems().Where(x => x.Data?.Contains(sub.Id) ?? false).Any();
-            if (b1 || b2)
+            bool usedBySubprogram = GetGlobalSubprograms().Where(x => x.Id != sub.Id && CheckSubRef(x, sub.Id)).Any();
+            bool usedByAction = GetAllActionItems().Where(x => x.Data?.Contains(sub.Id) ?? false).Any();
+            if (usedBySubprogram || usedByAction)
             {
                 AppHelper.ShowWarning("此公共子程序被使用了，请查找相应的引用后再删除", false);
                 return;
@@ -479,16 +479,16 @@ namespace TalbeTor
                 await Task.Delay(200);
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    Prilalio.Utils.WindowHelper.DoActionOnLoaded(designer, () =>
+                    WindowHelper.DoActionOnLoaded(designer, () =>
                     {
-                        var var = designer.VariableList.Cast<ActionVariable>().FirstOrDefault(x => x.Key == "version");
-                        if (var == null)
+                        var variable = designer.VariableList.Cast<ActionVariable>().FirstOrDefault(x => x.Key == "version");
+                        if (variable == null)
                         {
                             return;
                         }
-                        var old_v = var.DefaultValue;
-                        var.DefaultValue = version;
-                        AppHelper.ShowSuccess("版本变更 " + old_v + " => " + version + " ");
+                        var oldVersion = variable.DefaultValue;
+                        variable.DefaultValue = version;
+                        AppHelper.ShowSuccess("版本变更 " + oldVersion + " => " + version + " ");
                         // Saves through the designer's own button, so the normal save path runs.
                         UIHelper.TriggerClick(designer.FindName("BtnSave") as Button);
                     });
@@ -528,9 +528,9 @@ namespace TalbeTor
                         ReflectionHelper.CallMethod(window, GetActionDesignerUpdateMethodName());
                         break;
                     case "3":
-                        if (Clipboard.ContainsData("quicker-action-item"))
+                        if (Clipboard.ContainsData(QuickerFormats.QuickerActionItem))
                         {
-                            if (Clipboard.GetData("quicker-action-item") is ActionItem action)
+                            if (Clipboard.GetData(QuickerFormats.QuickerActionItem) is ActionItem action)
                             {
                                 window.Action = CommonExtensions.JsonToObject<XAction>(action.Data);
                                 ReflectionHelper.CallMethod(window, GetActionDesignerUpdateMethodName());
@@ -565,7 +565,7 @@ namespace TalbeTor
         /// <param name="version">版本号</param>
         public static bool CheckRootState(IActionContext context, string key, object version = null)
         {
-            if ((context.GetRootContext() as ActionExecuteContext) is ActionExecuteContext root)
+            if (context.GetRootContext() is ActionExecuteContext root)
             {
                 // The key is "$" followed by key and version. For example, key "init" with version
                 // 2 gives "$init2", so each version is tracked separately. The flag lives on the
@@ -583,7 +583,7 @@ namespace TalbeTor
         /// <param name="key"></param>
         public static void MarkRootState(IActionContext context, string key, object version = null)
         {
-            if ((context.GetRootContext() as ActionExecuteContext) is ActionExecuteContext root)
+            if (context.GetRootContext() is ActionExecuteContext root)
             {
                 root.CustomData[$"${key}{version}"] = true;
             }
@@ -702,7 +702,7 @@ namespace TalbeTor
 
         public static string QuickerStepDtoAccess(int op, string data = "")
         {
-            var format = "quicker-action-steps";
+            var format = QuickerFormats.QuickerActionSteps;
 
             switch (op)
             {
@@ -749,17 +749,17 @@ namespace TalbeTor
         {
             var ver = GetCurrentQuickerVersion();
             // Version.Parse throws on malformed input. Both bounds are inclusive.
-            var v_min = Version.Parse(min);
+            var minVersion = Version.Parse(min);
             if (max != null)
             {
-                var v_max = Version.Parse(max);
+                var maxVersion = Version.Parse(max);
                 // Parts the maximum leaves out count as 0, so 1.5.0.0 passes a maximum of "1.5".
-                v_max = new Version(v_max.Major, v_max.Minor, Math.Max(v_max.Build, 0), Math.Max(v_max.Revision, 0));
-                return v_min <= ver && ver <= v_max;
+                maxVersion = new Version(maxVersion.Major, maxVersion.Minor, Math.Max(maxVersion.Build, 0), Math.Max(maxVersion.Revision, 0));
+                return minVersion <= ver && ver <= maxVersion;
             }
             else
             {
-                return v_min <= ver;
+                return minVersion <= ver;
             }
         }
 
@@ -1059,13 +1059,13 @@ namespace TalbeTor
 
         public static void ShowToolMenu()
         {
-            var menu1 = new ContextMenu();
+            var popupMenu = new ContextMenu();
             // A 1x1 transparent, topmost, non-activating window acts as the host for the menu,
             // which opens at a position chosen by WPF.
             var win = new Window
             {
                 ShowInTaskbar = false,
-                ContextMenu = menu1,
+                ContextMenu = popupMenu,
                 ShowActivated = false,
                 WindowStyle = WindowStyle.None,
                 AllowsTransparency = true,
@@ -1084,17 +1084,17 @@ namespace TalbeTor
                 // Each item can have only one logical parent, so the items are moved into the
                 // popup menu and moved back when it closes.
                 toolsItem.Items.Remove(item);
-                menu1.Items.Add(item);
+                popupMenu.Items.Add(item);
             });
 
             win.Show();
-            menu1.IsOpen = true;
+            popupMenu.IsOpen = true;
 
-            menu1.Closed += (s, e) =>
+            popupMenu.Closed += (s, e) =>
             {
                 allMenuItems.ForEach(item =>
                 {
-                    menu1.Items.Remove(item);
+                    popupMenu.Items.Remove(item);
                     toolsItem.Items.Add(item);
                 });
                 win.Close();
@@ -1193,10 +1193,10 @@ namespace TalbeTor
         {
             foreach (var line in codes)
             {
-                var action = TryGenerateVar(line);
-                if (action != null)
+                var variable = TryGenerateVar(line);
+                if (variable != null)
                 {
-                    yield return action;
+                    yield return variable;
                 }
             }
         }
@@ -1229,17 +1229,17 @@ namespace TalbeTor
             text = text.Trim();
             // Splits on runs of whitespace, so consecutive spaces between words produce no empty
             // tokens.
-            var spaces = Regex.Split(text, "\\s+");
+            var words = Regex.Split(text, "\\s+");
             var type = VarType.String;
             string key;
             var offset = 0;
-            if (spaces.Length == 1)
+            if (words.Length == 1)
             {
-                key = spaces[0];
+                key = words[0];
             }
             else
             {
-                var typestr = spaces[0];
+                var typestr = words[0];
                 offset = 1;
                 switch (typestr)
                 {
@@ -1276,7 +1276,7 @@ namespace TalbeTor
                         offset = 0;
                         break;
                 }
-                key = spaces[offset];
+                key = words[offset];
                 offset++;
             }
             try //检查命名
@@ -1289,32 +1289,32 @@ namespace TalbeTor
             {
                 throw new ArgumentException("不符合命名规范, 变量名：" + key);
             }
-            var action = new ActionVariable
+            var variable = new ActionVariable
             {
                 Key = key,
                 Type = type
             };
             // Attribute flags follow the name. Unrecognised tokens are ignored.
-            for (int i = offset; i < spaces.Length; i++)
+            for (int i = offset; i < words.Length; i++)
             {
-                var attr = spaces[i];
+                var attr = words[i];
                 switch (attr)
                 {
                     case "-o":
                     case "-output":
-                        action.IsOutput = true;
+                        variable.IsOutput = true;
                         break;
                     case "-i":
                     case "-input":
-                        action.IsInput = true;
+                        variable.IsInput = true;
                         break;
                     case "-s":
                     case "-state":
-                        action.SaveState = true;
+                        variable.SaveState = true;
                         break;
                 }
             }
-            return action;
+            return variable;
         }
 
         /// <summary>
@@ -1347,13 +1347,13 @@ namespace TalbeTor
         public static IEnumerable<string> GetSelectedVarAssignment()
         {
             var vars = GetSelectedVars();
-            foreach (var var in vars)
+            foreach (var variable in vars)
             {
-                var key = var.Key;
+                var key = variable.Key;
                 // Types not listed keep "object". The generated line casts the variable's value to
                 // that type.
                 var type = "object";
-                switch (var.Type)
+                switch (variable.Type)
                 {
                     case VarType.String:
                         type = "string"; break;
