@@ -1,8 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Prilalio.Utils;
-using Quicker.Domain;
-using Quicker.Utilities;
 
 namespace TalbeTor
 {

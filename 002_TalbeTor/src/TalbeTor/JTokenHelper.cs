@@ -1,7 +1,5 @@
 using Newtonsoft.Json.Linq;
 using System;
-using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
 namespace TalbeTor
 {
     #region helper

@@ -9,7 +9,6 @@ using Quicker.View.Controls;
 using Quicker.View.X;
 using Quicker.View.X.Controls;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -5,7 +5,6 @@ using Quicker.Public.Actions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using Z.Expressions;
 

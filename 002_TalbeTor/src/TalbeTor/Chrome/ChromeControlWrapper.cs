@@ -6,7 +6,6 @@ using Quicker.Utilities._3rd.Chrome;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using log4net;
 
 namespace TalbeTor.Chrome
