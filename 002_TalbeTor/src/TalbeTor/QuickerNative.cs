@@ -163,14 +163,14 @@ namespace TalbeTor
             }
             else
             {
-                _theWindow.Loaded += _theWindow_Loaded;
+                _theWindow.Loaded += OnLoaded;
             }
 
-            void _theWindow_Loaded(object sender, RoutedEventArgs e)
+            void OnLoaded(object sender, RoutedEventArgs e)
             {
                 action.Invoke();
                 // Unsubscribes after the first call so the action never runs twice.
-                _theWindow.Loaded -= _theWindow_Loaded;
+                _theWindow.Loaded -= OnLoaded;
             }
         }
     }
@@ -267,7 +267,7 @@ namespace TalbeTor
         /// </summary>
         protected virtual T GetProperty<T>([CallerMemberName] string name = null) where T : class
         {
-            return (GetObjectType().GetProperty(name).GetValue(Obj) as T) ?? default(T);
+            return GetObjectType().GetProperty(name).GetValue(Obj) as T;
         }
 
         /// <summary>
@@ -280,7 +280,7 @@ namespace TalbeTor
 
         protected virtual object GetProperty([CallerMemberName] string name = null)
         {
-            return ReflectionHelper.GetPValue(GetReferenceObject(), name) ?? null;
+            return ReflectionHelper.GetPValue(GetReferenceObject(), name);
         }
 
 

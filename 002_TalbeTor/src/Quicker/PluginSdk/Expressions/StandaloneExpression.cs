@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows;
 
@@ -43,94 +44,78 @@ namespace Quicker.PluginSdk.Expressions
 
         public static object Execute(string expression, object param)
         {
-            object result;
             try
             {
-                result = StandaloneExpression.ExecuteOrThrow(expression, param);
-                StandaloneExpression.LastError = null;
+                var result = ExecuteOrThrow(expression, param);
+                LastError = null;
+                return result;
             }
-            catch (Exception lastError)
+            catch (Exception error)
             {
-                StandaloneExpression.LastError = lastError;
-                result = null;
+                LastError = error;
+                return null;
             }
-            return result;
         }
 
         public static object ExecuteOrThrow(string expression, object param)
         {
-            StandaloneExpression.ExpressionKind kind;
-            string expression2 = StandaloneExpression.StripPrefix(expression, out kind);
-            object result;
+            string body = StripPrefix(expression, out var kind);
             switch (kind)
             {
-                case StandaloneExpression.ExpressionKind.None:
-                    result = expression2;
-                    break;
-                case StandaloneExpression.ExpressionKind.Interpolation:
-                    result = StandaloneExpression.Interpolate(expression2, param);
-                    break;
-                case StandaloneExpression.ExpressionKind.Expression:
-                    result = StandaloneExpression.ExecuteWithQVar(expression2, param);
-                    break;
+                case ExpressionKind.None:
+                    return body;
+                case ExpressionKind.Interpolation:
+                    return Interpolate(body, param);
+                case ExpressionKind.Expression:
+                    return ExecuteWithQVar(body, param);
                 default:
-                    result = expression2;
-                    break;
+                    return body;
             }
-            return result;
         }
 
         public static object ExecuteWithQVar(string exp, object param)
         {
-            var stringBuilder = new System.Text.StringBuilder(exp);
-            var dictionary = new Dictionary<string, object>();
-            var dictionary2 = (param as IDictionary<string, object>) ?? ExpressionParamExtensions.ToParamDict(param);
+            var code = new StringBuilder(exp);
+            var variables = new Dictionary<string, object>();
+            var values = (param as IDictionary<string, object>) ?? ExpressionParamExtensions.ToParamDict(param);
             if (exp.Contains("{[cliptext]}"))
             {
-                stringBuilder.Replace("{[cliptext]}", "vv_cliptext");
-                dictionary.Add("vv_cliptext", ResolveClipText());
+                code.Replace("{[cliptext]}", "vv_cliptext");
+                variables.Add("vv_cliptext", ResolveClipText());
             }
-            foreach (var current in dictionary2)
+            foreach (var pair in values)
             {
-                string text = "{" + current.Key + "}";
-                if (exp.Contains(text))
+                string placeholder = "{" + pair.Key + "}";
+                if (exp.Contains(placeholder))
                 {
-                    string text2 = "v_" + current.Key;
-                    stringBuilder.Replace(text, text2);
-                    dictionary[text2] = current.Value;
+                    string name = "v_" + pair.Key;
+                    code.Replace(placeholder, name);
+                    variables[name] = pair.Value;
                 }
             }
-            var eval = ExpressionEngineBridge.Execute(stringBuilder.ToString(), dictionary);
-            return eval;
+            return ExpressionEngineBridge.Execute(code.ToString(), variables);
         }
         public static string Interpolate(string exp, object param)
         {
-            var dictp = (param as IDictionary<string, object>) ?? ExpressionParamExtensions.ToParamDict(param);
-            string result = StandaloneExpression.VarKeyMatchRegex.Replace(exp, delegate (Match match)
+            var values = (param as IDictionary<string, object>) ?? ExpressionParamExtensions.ToParamDict(param);
+            return VarKeyMatchRegex.Replace(exp, match =>
             {
-                string value = match.Value;
-                string value2 = match.Groups[1].Value;
-                string result2;
-                if (value2 == "[cliptext]")
+                string key = match.Groups[1].Value;
+                if (key == "[cliptext]")
                 {
-                    result2 = ResolveClipText();
-                    return result2;
+                    return ResolveClipText();
                 }
-                object t;
-                if (dictp.TryGetValue(value2, out t))
+                if (values.TryGetValue(key, out var value))
                 {
-                    result2 = ExpressionParamExtensions.VarValueToString(t);
-                    return result2;
+                    return ExpressionParamExtensions.VarValueToString(value);
                 }
-                result2 = value;
-                return result2;
+                return match.Value;
             });
-            return result;
         }
 
         private static string ResolveClipText()
         {
-            return StandaloneExpression.GetClipText?.Invoke() ?? Clipboard.GetText();
+            return GetClipText?.Invoke() ?? Clipboard.GetText();
         }
         private static readonly Regex VarKeyMatchRegex = new Regex("\\{([^}^{]+)\\}", RegexOptions.Compiled);
     }

@@ -63,16 +63,16 @@ namespace Quicker.PluginSdk.Host
         /// </summary>
         public static object GetStaticProperty(Type type, string propertyName)
         {
-            var p = type.GetProperty(propertyName, BindingFlags.Public | BindingFlags.Static);
-            var value = p?.GetValue(null);
+            var publicProperty = type.GetProperty(propertyName, BindingFlags.Public | BindingFlags.Static);
+            var value = publicProperty?.GetValue(null);
             if (value == null)
             {
-                var f = type.GetProperty(propertyName, BindingFlags.NonPublic | BindingFlags.Static);
-                if (f == null)
+                var nonPublicProperty = type.GetProperty(propertyName, BindingFlags.NonPublic | BindingFlags.Static);
+                if (nonPublicProperty == null)
                 {
                     return null;
                 }
-                value = f.GetValue(null);
+                value = nonPublicProperty.GetValue(null);
             }
             return value;
         }
