@@ -37,9 +37,7 @@ namespace TalbeTor
 
         public static string GetDragIcon(this IDataObject data)
         {
-            var actionitem = data.GetDragActionItem();
-            var icon = actionitem?.Icon ?? data.GetDragFAIcon(true);
-            return icon;
+            return data.GetDragActionItem()?.Icon ?? data.GetDragFAIcon(true);
         }
         public static ActionItem GetActionItem(this IDataObject data)
         {
@@ -115,7 +113,7 @@ namespace TalbeTor
             return null;
         }
 
-        private static System.Collections.Generic.IEnumerable<(int index, int length)> EnumerateBinaryPayloadSlices(byte[] bytes)
+        private static IEnumerable<(int index, int length)> EnumerateBinaryPayloadSlices(byte[] bytes)
         {
             yield return (0, bytes.Length);
 

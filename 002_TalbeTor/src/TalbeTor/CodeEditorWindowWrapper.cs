@@ -80,8 +80,8 @@ namespace TalbeTor
             }
             if (value is string s)
             {
-                return s ?? "";
-            };
+                return s;
+            }
             return "";
         }
 

@@ -29,9 +29,9 @@ namespace TalbeTor
 
         public JToken GetProperty([CallerMemberName] string key = null)
         {
-            if (Obj is JObject jBject)
+            if (Obj is JObject jObject)
             {
-                if (!jBject.ContainsKey(key))
+                if (!jObject.ContainsKey(key))
                 {
                     return null;
                 }

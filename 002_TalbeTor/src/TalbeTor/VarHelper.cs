@@ -15,7 +15,7 @@ namespace TalbeTor
         /// <summary>
         /// Exact runtime type lookup only; for example, a byte or decimal maps to Unknown.
         /// </summary>
-        static readonly IDictionary<Type, VarType> _variables = new Dictionary<Type, VarType>()
+        static readonly IDictionary<Type, VarType> _varTypes = new Dictionary<Type, VarType>()
         {
             { typeof(string), VarType.String },
             { typeof(int), VarType.Int },
@@ -64,9 +64,9 @@ namespace TalbeTor
             {
                 return VarType.List;
             }
-            if (_variables.ContainsKey(type))
+            if (_varTypes.ContainsKey(type))
             {
-                return _variables[type];
+                return _varTypes[type];
             }
             else
             {

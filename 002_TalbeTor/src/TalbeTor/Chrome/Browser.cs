@@ -20,8 +20,7 @@ namespace TalbeTor.Chrome
         {
             // Runs on the thread pool because GetCurrentTab blocks while waiting for the extension
             // reply.
-            var task = Task.Run(GetCurrentTab);
-            return await task;
+            return await Task.Run(GetCurrentTab);
         }
 
         public static ChromeTabWrapper GetCurrentTab()
@@ -70,11 +69,10 @@ namespace TalbeTor.Chrome
             var winProperty = WinProperty.Get(hwnd);
             if (!winProperty.IsBrowser)
             {
-                var p = Process.GetProcessesByName(GetDefaultBrowser()).FirstOrDefault(x => x.MainWindowHandle != IntPtr.Zero);
-                if (p != null)
+                var process = Process.GetProcessesByName(GetDefaultBrowser()).FirstOrDefault(x => x.MainWindowHandle != IntPtr.Zero);
+                if (process != null)
                 {
-                    var winp = WinProperty.Get(p.MainWindowHandle);
-                    winp.Show();
+                    WinProperty.Get(process.MainWindowHandle).Show();
                 }
             }
         }

@@ -45,12 +45,12 @@ namespace TalbeTor.Chrome
             }
             try
             {
-                var a = new Uri(url).Authority;
-                if (a == "settings")
+                var authority = new Uri(url).Authority;
+                if (authority == "settings")
                 {
                     return "fa:Solid_Cog:#FF1C75E9";
                 }
-                return $"https://helperservice.getquicker.cn/favicon/get/{a}";
+                return $"https://helperservice.getquicker.cn/favicon/get/{authority}";
             }
             catch (UriFormatException)
             {

@@ -119,18 +119,18 @@ chrome.bookmarks.getTree(bookmarks=>{
             {
                 var context = ActionExecuteContextWrapper.Default.Obj;
                 // Tries the MV3 extension channel first with the current action context.
-                var bm = ChromeControl.RunBackgroundScriptForMV3(GetTargetBrowserInfo(), script,
+                var response = ChromeControl.RunBackgroundScriptForMV3(GetTargetBrowserInfo(), script,
                     wait, timeoutMs, context as ActionExecuteContext, wait: wait);
-                _log.Info(bm.ToJson(false, false).ToShortString(1000));
+                _log.Info(response.ToJson(false, false).ToShortString(1000));
                 if (!wait) return null;
-                return bm;
+                return response;
             }
             catch (Exception ex)
             {
                 _log.Error("执行浏览器脚本出错", ex);
-                var bm = ChromeControl.RunBackgroundScript(GetBrowser(), script, wait, timeoutMs, extensionIdForReconnect: (string)null);
+                var response = ChromeControl.RunBackgroundScript(GetBrowser(), script, wait, timeoutMs, extensionIdForReconnect: (string)null);
                 if (!wait) return null;
-                return bm;
+                return response;
             }
         }
     }
