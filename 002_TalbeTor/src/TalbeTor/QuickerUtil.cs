@@ -670,8 +670,8 @@ namespace TalbeTor
             var method = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Where(x => x.ReturnType == typeof(Task)).Where(x => x.GetParameters().Length == 1).First();
             // Only TemplateId is set here. GetTemplateId returns "" when the action is missing,
             // and that empty id is passed on as is.
-            var a = new ActionItem { TemplateId = id };
-            await (Task)method.Invoke(ActionEditMgr, new[] { a });
+            var voteItem = new ActionItem { TemplateId = id };
+            await (Task)method.Invoke(ActionEditMgr, new[] { voteItem });
         }
 
         public static async Task<bool> WaitClipboardChange(int oldnum, int maxMs = 50)
@@ -1113,13 +1113,13 @@ namespace TalbeTor
                 ShowInTaskbar = false,
             };
             var panel = new StackPanel();
-            var ic = new IconControl()
+            var iconControl = new IconControl()
             {
                 Icon = icon,
                 Width = 128,
                 Height = 128
             };
-            panel.Children.Add(ic);
+            panel.Children.Add(iconControl);
             win.Content = panel;
             win.Show();
         }
