@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using BetterClip.Model.Clip;
 using BetterClip.Service.Data;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -10,7 +11,7 @@ namespace BetterClip.Tests
 {
     public class CollectionTests
     {
-        private static ClipCaptureComparisonValue Text(string text) => new ClipCaptureComparisonValue(1) { Text = text };
+        private static ClipCaptureComparisonValue Text(string text) => new ClipCaptureComparisonValue(ClipItemTypeIds.Text) { Text = text };
 
         private static string Doc(string id, DateTime created, string text, int subIndex = 0) =>
             new JObject { ["Id"] = id, ["CreateTime"] = created, ["SubIndex"] = subIndex, ["Item"] = new JObject { ["Type"] = 1, ["Text"] = text } }.ToString();
@@ -88,9 +89,9 @@ namespace BetterClip.Tests
             var legacy = ClipCaptureComparisonMode.LegacyCompatible;
             Assert.True(ClipCaptureContentComparer.Equals(Text("a\r\nb "), Text("a\nb"), main));
             Assert.False(ClipCaptureContentComparer.Equals(Text("a\r\nb "), Text("a\nb"), legacy));
-            var html = new ClipCaptureComparisonValue(10) { Text = "t", HtmlData = "<b>t</b>" };
-            Assert.False(ClipCaptureContentComparer.Equals(html, new ClipCaptureComparisonValue(10) { Text = "t" }, main));
-            Assert.True(ClipCaptureContentComparer.Equals(html, new ClipCaptureComparisonValue(11) { Text = "t", HtmlData = "<b>t</b>", QQRichText = "q" }, legacy));
+            var html = new ClipCaptureComparisonValue(ClipItemTypeIds.Html) { Text = "t", HtmlData = "<b>t</b>" };
+            Assert.False(ClipCaptureContentComparer.Equals(html, new ClipCaptureComparisonValue(ClipItemTypeIds.Html) { Text = "t" }, main));
+            Assert.True(ClipCaptureContentComparer.Equals(html, new ClipCaptureComparisonValue(ClipItemTypeIds.QQRichText) { Text = "t", HtmlData = "<b>t</b>", QQRichText = "q" }, legacy));
 
             ClipCaptureComparisonValue Files(int type, params string[] f) => new ClipCaptureComparisonValue(type) { FileList = f };
             Assert.True(ClipCaptureContentComparer.Equals(Files(2, @"C:\A", @"c:\b"), Files(2, @"c:\B", @"C:\a"), main));
@@ -98,7 +99,7 @@ namespace BetterClip.Tests
             Assert.True(ClipCaptureContentComparer.Equals(Files(2, "x"), Files(30, "x"), legacy));
 
             var hash = "v2:0A:" + new string('1', 64);
-            ClipCaptureComparisonValue Image(string md5, string p) => new ClipCaptureComparisonValue(3) { ImageHash = md5, PerceptualHash = p };
+            ClipCaptureComparisonValue Image(string md5, string p) => new ClipCaptureComparisonValue(ClipItemTypeIds.Image) { ImageHash = md5, PerceptualHash = p };
             Assert.True(ClipCaptureContentComparer.Equals(Image("AB", null), Image("ab", null), legacy));
             Assert.False(ClipCaptureContentComparer.Equals(Image("", null), Image("", null), main));
             Assert.True(ClipCaptureContentComparer.Equals(Image("1", hash), Image("2", hash), main));
@@ -106,9 +107,9 @@ namespace BetterClip.Tests
             Assert.False(ClipPerceptualHashPolicy.Matches("v2:0a:" + new string('1', 64), "v2:0a:" + new string('1', 64)));
             Assert.False(ClipPerceptualHashPolicy.IsVersion2("v2:0A:" + new string('2', 64)));
 
-            Assert.True(ClipCaptureContentComparer.Equals(new ClipCaptureComparisonValue(21) { Command = " ls " }, new ClipCaptureComparisonValue(21) { Command = "ls" }, main));
-            Assert.True(ClipCaptureContentComparer.Equals(new ClipCaptureComparisonValue(65) { ActionId = "a" }, new ClipCaptureComparisonValue(65) { ActionId = "a" }, legacy));
-            Assert.False(ClipCaptureContentComparer.Equals(Text("1"), new ClipCaptureComparisonValue(21) { Command = "1" }, main));
+            Assert.True(ClipCaptureContentComparer.Equals(new ClipCaptureComparisonValue(ClipItemTypeIds.Cmd) { Command = " ls " }, new ClipCaptureComparisonValue(ClipItemTypeIds.Cmd) { Command = "ls" }, main));
+            Assert.True(ClipCaptureContentComparer.Equals(new ClipCaptureComparisonValue(ClipItemTypeIds.QuickerAction) { ActionId = "a" }, new ClipCaptureComparisonValue(ClipItemTypeIds.QuickerAction) { ActionId = "a" }, legacy));
+            Assert.False(ClipCaptureContentComparer.Equals(Text("1"), new ClipCaptureComparisonValue(ClipItemTypeIds.Cmd) { Command = "1" }, main));
 
             var feedback = ClipCaptureFeedbackPolicy.Decide("", true, ClipCaptureFeedbackMode.SuppressCopyMessageWhenActionConfigured);
             Assert.Equal((null, true), (feedback.ActionId, feedback.ShowCopyMessage));

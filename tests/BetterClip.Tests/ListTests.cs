@@ -107,12 +107,12 @@ namespace BetterClip.Tests
         public void B15_CandidateOrderSelectionAndRetry()
         {
             IEnumerable<string> Formats(Group g) => new[] { g + "1", g + "2" };
-            int Type(Group g, string f) => g == Group.Image ? 3 : g == Group.RichText ? 11 : 1;
+            int Type(Group g, string f) => g == Group.Image ? ClipItemTypeIds.Image : g == Group.RichText ? ClipItemTypeIds.QQRichText : ClipItemTypeIds.Text;
             var im = ClipCaptureCandidatePlan.Enumerate(true, true, false, Formats, Type).Select(c => c.Format).ToList();
             Assert.Equal(new[] { "Image1", "Image2", "RichText1", "RichText2", "Action1", "Action2", "Files1", "Files2" }, im);
             Assert.Equal(new[] { Group.Image, Group.Files, Group.RichText, Group.Action, Group.QuickerSteps },
                 ClipCaptureFormatPriorityPolicy.GetCheckOrder(false, true, true).ToArray());
-            Assert.DoesNotContain(ClipCaptureCandidatePlan.Enumerate(false, false, true, Formats, Type, includeImages: false), c => c.TypeId == 3);
+            Assert.DoesNotContain(ClipCaptureCandidatePlan.Enumerate(false, false, true, Formats, Type, includeImages: false), c => c.TypeId == ClipItemTypeIds.Image);
 
             var candidates = ClipCaptureCandidatePlan.Enumerate(false, false, true, Formats, Type);
             var envelope = ClipImRichCodec.Build(new[] { new ClipImRichSegment(ClipImRichSegmentKind.Text, "x") }, ClipImRichDialect.QQ);
