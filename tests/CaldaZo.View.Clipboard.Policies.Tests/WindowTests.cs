@@ -15,10 +15,10 @@ namespace CaldaZo.View.Clipboard.Policies.Tests
             Assert.True(ClipWindowHideModePolicy.ShouldEnterOrbOnHide(ClipWindowHideModePolicy.FloatingOrb, true, false));
             Assert.False(ClipWindowHideModePolicy.ShouldEnterOrbOnHide(ClipWindowHideModePolicy.FloatingOrb, true, true));
             Assert.False(ClipWindowHideModePolicy.ShouldEnterOrbOnHide(ClipWindowHideModePolicy.Normal, false, false));
-            Assert.True(ClipWindowHideModePolicy.ShouldFoldInsteadOfHide(3));
+            Assert.True(ClipWindowHideModePolicy.ShouldFoldInsteadOfHide(ClipWindowHideModePolicy.Fold));
             Assert.False(ClipWindowHideModePolicy.ShouldOwnDismiss(ClipWindowHideModePolicy.EdgeHide));
-            Assert.True(ClipWindowHideModePolicy.ShouldClearFoldedLayoutOnModeApply(0));
-            Assert.True(ClipWindowHideModePolicy.ShouldExitOrbHostOnModeApply(2));
+            Assert.True(ClipWindowHideModePolicy.ShouldClearFoldedLayoutOnModeApply(ClipWindowHideModePolicy.Normal));
+            Assert.True(ClipWindowHideModePolicy.ShouldExitOrbHostOnModeApply(ClipWindowHideModePolicy.EdgeHide));
 
             Assert.True(ClipWindowTogglePolicy.ShouldShow(false, true, false));
             Assert.False(ClipWindowTogglePolicy.ShouldShow(true, true, false));
