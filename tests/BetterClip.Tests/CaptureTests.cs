@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using BetterClip.Service.Data;
 using Xunit;
