@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using CaldaZo.View.Clipboard.Policies;
 using Xunit;
 
 namespace CaldaZo.View.Clipboard.Policies.Tests

@@ -1,5 +1,4 @@
 using System;
-using CaldaZo.View.Clipboard.Policies;
 using Xunit;
 
 namespace CaldaZo.View.Clipboard.Policies.Tests
