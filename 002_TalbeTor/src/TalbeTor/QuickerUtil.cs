@@ -44,7 +44,7 @@ namespace TalbeTor
         static readonly string StepDtoTemplate = "{\"Variables\":[],\"Steps\":[{\"StepRunnerKey\":\"sys:comment\",\"InputParams\":{\"note\":{\"VarKey\":null,\"Value\":\"\"}},\"OutputParams\":{},\"IfSteps\":null,\"ElseSteps\":null,\"Note\":\"\",\"Disabled\":false,\"Collapsed\":false}],\"SubPrograms\":[]}";
 
         static readonly ILog _log = LogManager.GetLogger(typeof(QuickerUtil));
-        static readonly string[] _registeredVoteIds = new string[] { "dda51a2a-ebc4-4999-ec4f-08db9b9dff03", "b046f02b-e1d4-4537-47e2-08da210a63ca", "9ec53d43-5539-4571-6886-08d8c752bfcb" };
+        static readonly string[] _registeredVoteIds = new string[] { "dda51a2a-ebc4-4999-ec4f-08db9b9dff03", ActionTemplateId.CLIP_TEST, ActionTemplateId.CLIP };
         public static bool IsInQuicker => QuickerHost.IsHosted;
 
         public static bool CheckIsInQuicker()
